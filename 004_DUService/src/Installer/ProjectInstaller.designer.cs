@@ -1,0 +1,66 @@
+using System.ServiceProcess;
+
+namespace DUService.Installer {
+
+    partial class ProjectInstaller {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent() {
+            this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
+            this.serviceProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
+            // 
+            // serviceInstaller1
+            // 
+            this.serviceInstaller1.Description = "Gestisce il sistema di download";
+            this.serviceInstaller1.DisplayName = "Update Service";
+            this.serviceInstaller1.ServiceName = "DUService";
+            this.serviceInstaller1.ServicesDependedOn = new string[] {
+        ""};
+            this.serviceInstaller1.StartType = ServiceStartMode.Automatic;
+            // 
+            // serviceProcessInstaller1
+            // 
+            this.serviceProcessInstaller1.Account = ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller1.Password = null;
+            this.serviceProcessInstaller1.Username = null;
+            // 
+            // ProjectInstaller
+            // 
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceInstaller1,
+            this.serviceProcessInstaller1});
+
+        }
+
+        #endregion
+
+        #region Class
+
+        private System.ServiceProcess.ServiceInstaller serviceInstaller1;
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller1;
+
+        #endregion
+
+    }
+
+}
