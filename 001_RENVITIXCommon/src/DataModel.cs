@@ -72,7 +72,64 @@ namespace RENVITIX.Common
 
         FileAction = 29,
 
-        NewsAction = 30
+        NewsAction = 30,
+
+        ErrorDecrypt = 31,
+
+        ClientListening = 32,
+
+        // Nomi usati dal servizio per gli stessi comandi
+        UPDConsole = UpdateSocket,
+
+        GetData = GetConsoleData,
+
+        GetDownloadStatus = GetConsoleData,
+
+        Version = GetVersion,
+
+        GetModelProxy = GetModelService,
+
+        SetProxy = SetProxySetup,
+
+        CheckUpd = CheckUpdates,
+
+        CheckAllUpd = CheckAllUpdates,
+
+        TestProxy = TestProxySetup,
+
+        SOLROTIACustomerActionFeed = FeedAction,
+
+        SOLROTIACustomerActionPill = PillAction,
+
+        SOLROTIACustomerActionFeedCustom = FeedCustomAction,
+
+        QueueUpd = QueueUpdates,
+
+        QueueAllUpd = QueueAllUpdates,
+
+        StartDownload = QueueUpdates,
+
+        StartDownloadAll = QueueAllUpdates,
+
+        QueueUpdForce = QueueUpdatesForced,
+
+        QueueAllUpdForce = QueueAllUpdatesForced,
+
+        ResetAutoUpdateNotify = QueueUpdatesForced,
+
+        ResetAutoUpdateNotifyAll = QueueAllUpdatesForced,
+
+        ExistAllUpdRequest = ExistAllUpdates,
+
+        ExistUpdRequest = ExistUpdates,
+
+        DUSCustomerActionProductLock = LockUnlock,
+
+        DUSCustomerActionNews = NewsAction,
+
+        SetProductAutoCheck = ActionProduct,
+
+        SetServerAutoCheck = ActionProduct
     }
 
     /// <summary>
@@ -84,7 +141,17 @@ namespace RENVITIX.Common
     {
         ProductRefresh = 0, 
 
-        ServiceRefresh = 1
+        ServiceRefresh = 1,
+
+        AUTO = 2,
+
+        SECTION = 3,
+
+        AutoRequest = 4,
+
+        BNE_DUS_REQUESTTYPE_CONSULTA = 5,
+
+        Update = ProductRefresh
     }
 
     /// <summary>
@@ -203,7 +270,25 @@ namespace RENVITIX.Common.Model
 
         Error = 4,
 
-        Info = 5
+        Info = 5,
+
+        Archived = 6,
+
+        NextToDownload = 7,
+
+        Processing = 8,
+
+        DownloadError = 9,
+
+        DownloadSuccess = 10,
+
+        DownloadWaiting = 11,
+
+        DownloadWorking = 12,
+
+        DownloadProgress = 13,
+
+        ErrorShort = 14
     }
 
     /// <summary>

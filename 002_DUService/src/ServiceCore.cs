@@ -105,7 +105,7 @@ namespace DUService {
         private TimeSpan tsAutoCheck = new TimeSpan(0, 30, 0);
 
         // Constanti mcast address
-        private static IPAddress mcastAddress = IPAddress.Parse("224.168.100.2");
+        private static IPAddress mcastAddress = IPAddress.Parse(new Constants().DiscoveryAddress);
 
         // buffer per  udp operations
         private byte[] byteData = new byte[1024];

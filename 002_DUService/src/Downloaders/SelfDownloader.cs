@@ -45,7 +45,7 @@ namespace DUService.Downloaders
         private void StartProduct(List<DUSProduct> _DUSProductExts, string _ServiceNameShort, Version _CurrentServiceVersion)
         {
             utils.DebugWriteAutoUpdate("Start WebClient...");
-            string remoteUri = "http://updates.example/AutoUpdate/" + _ServiceNameShort;
+            string remoteUri = constants.AutoUpdateUrl + _ServiceNameShort;
             string fileName1 = "Auth.txt";
             string fileName2 = "Last.txt";
             string fileName3 = "Urls.txt";
@@ -285,15 +285,15 @@ namespace DUService.Downloaders
                 {
                     switch (modelServiceProxy.ProxySet)
                     {
-                        case ProxySetType.WebRequestDefaultWebProxy:
+                        case ProxySetType.Default:
                             utils.DebugWriteAutoUpdate(string.Format("SET Proxy: {0}", "WebRequest.DefaultWebProxy"));
                             webClient.Proxy = WebRequest.DefaultWebProxy;
                             break;
-                        case ProxySetType.WebRequestSystemWebProxy:
+                        case ProxySetType.DefaultSystem:
                             utils.DebugWriteAutoUpdate(string.Format("SET Proxy: {0}", "WebRequest.GetSystemWebProxy"));
                             webClient.Proxy = WebRequest.GetSystemWebProxy();
                             break;
-                        case ProxySetType.ProxyAddress:
+                        case ProxySetType.Manual:
                             utils.DebugWriteAutoUpdate(string.Format("SET Proxy Address/Port : {0}:{1}:, ", modelServiceProxy.ProxyAddress, modelServiceProxy.ProxyPort));
                             webClient.Proxy = new WebProxy(modelServiceProxy.ProxyAddress, modelServiceProxy.ProxyPort);
                             break;

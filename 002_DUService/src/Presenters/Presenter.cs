@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using DUS;
 using System.Net;
 using RENVITIX.Common;
-using RENVITIX.Common.EC;
 using Microsoft.Win32;
 using System.Security.Permissions;
 using System.Security.AccessControl;
@@ -23,8 +22,6 @@ using System.Data;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using DUS.Plugin;
-using RENVITIX.Common.Model.ServiceProcess;
-using RENVITIX.Common.Model.ServiceProcess.Cfg;
 using DUS.DownloaderManager.Callback;
 using DUS.DownloaderManager.ObjectModel;
 using DUS.DownloaderManager.ObjectModel.EC;
@@ -826,10 +823,10 @@ namespace DUService.Presenters
 
                     extraDataParams = extraData.ToString().Split(new Char[] { ';' });
                     ProxySetup modelServiceProxy = new ProxySetup();
-                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.NONE.ToString()) { modelServiceProxy.ProxySet = ProxySetType.NONE; }
-                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.SYSTEM.ToString()) { modelServiceProxy.ProxySet = ProxySetType.SYSTEM; }
-                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.WIZARD.ToString()) { modelServiceProxy.ProxySet = ProxySetType.WIZARD; }
-                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.DISABLE.ToString()) { modelServiceProxy.ProxySet = ProxySetType.DISABLE; }
+                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.None.ToString()) { modelServiceProxy.ProxySet = ProxySetType.None; }
+                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.DefaultSystem.ToString()) { modelServiceProxy.ProxySet = ProxySetType.DefaultSystem; }
+                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.Manual.ToString()) { modelServiceProxy.ProxySet = ProxySetType.Manual; }
+                    if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.ForceNone.ToString()) { modelServiceProxy.ProxySet = ProxySetType.ForceNone; }
                     modelServiceProxy.ProxyAddress = System.Convert.ToString(extraDataParams[2]);
                     modelServiceProxy.ProxyPort = System.Convert.ToInt32(extraDataParams[3]);
                     modelServiceProxy.ProxyDomain = System.Convert.ToString(extraDataParams[4]);
@@ -890,7 +887,7 @@ namespace DUService.Presenters
                             System.Xml.XmlNode tmpNodeToAdd = doc.CreateNode(System.Xml.XmlNodeType.Element, "system.net", null);
                             rootNode = doc.DocumentElement.AppendChild(tmpNodeToAdd);
                         }
-                        if (rootNode != null && modelServiceProxyLocal.ProxySet == RENVITIX.Common.Model.ProxySetType.DISABLE)
+                        if (rootNode != null && modelServiceProxyLocal.ProxySet == RENVITIX.Common.Model.ProxySetType.ForceNone)
                         {
                             setup = true;
                             System.Xml.XmlNode tmpNodeToAdd = doc.CreateNode(System.Xml.XmlNodeType.Element, "defaultProxy", null);
@@ -937,17 +934,17 @@ namespace DUService.Presenters
                     if (!utils.IsTransmissionBlocked(RENVITIX.Common.Utils.Console.Block.OPERATION, constants.TransmissionBlockFromHour, constants.TransmissionBlockToHour))
                     {
                         modelServiceProxyTest.Add(modelServiceProxyLocalTest);
-                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.NONE)
-                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.NONE));
+                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.None)
+                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.None));
 
-                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.SYSTEM)
-                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.SYSTEM));
+                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.DefaultSystem)
+                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.DefaultSystem));
 
-                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.AUTO)
-                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.AUTO));
+                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.Default)
+                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.Default));
 
-                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.DISABLE)
-                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.DISABLE));
+                        if (modelServiceProxyLocalTest.ProxySet != ProxySetType.ForceNone)
+                            modelServiceProxyTest.Add(new ProxySetup(ProxySetType.ForceNone));
 
                         result = 0;
                         foreach (ProxySetup proxy in modelServiceProxyTest)
@@ -2597,7 +2594,7 @@ namespace DUService.Presenters
         {
             try
             {
-                modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PLACEHOLDER_KEY_");
+                modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PROXY-KEY-PLACEHOLDER");
 
                 modelServiceMethods.SerializeProxyXML(modelServiceProxy, utils.ProxyFullName);
             }
@@ -2616,13 +2613,13 @@ namespace DUService.Presenters
                     modelServiceProxy = modelServiceMethods.DeserializeProxyXML(utils.ProxyFullName);
                     if (modelServiceProxy != null)
                     {
-                        modelServiceProxy.ProxyPassword = modelServiceMethods.Decrypt(modelServiceProxy.ProxyPassword, "PLACEHOLDER_KEY_");
+                        modelServiceProxy.ProxyPassword = modelServiceMethods.Decrypt(modelServiceProxy.ProxyPassword, "PROXY-KEY-PLACEHOLDER");
                     }
                     else
                     {
                         utils.DebugWrite("DUService.Presenters.Presenter getModelProxy DeserializeProxyXML Error");
                         modelServiceProxy = new ProxySetup();
-                        modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PLACEHOLDER_KEY_");
+                        modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PROXY-KEY-PLACEHOLDER");
                         modelServiceMethods.SerializeProxyXML(modelServiceProxy, utils.ProxyFullName);
                     }
                 }
@@ -2630,14 +2627,14 @@ namespace DUService.Presenters
                 {
                     utils.DebugWrite("DUService.Presenters.Presenter getModelProxy DeserializeProxyXML Error: " + ex.Message);
                     modelServiceProxy = new ProxySetup();
-                    modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PLACEHOLDER_KEY_");
+                    modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PROXY-KEY-PLACEHOLDER");
                     modelServiceMethods.SerializeProxyXML(modelServiceProxy, utils.ProxyFullName);
                 }
             }
             else
             {
                 utils.DebugWrite("DUService.Presenters.Presenter getModelProxy: " + utils.ProxyFullName.ToString() + " non esiste. Inizializzato.");
-                modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PLACEHOLDER_KEY_");
+                modelServiceProxy.ProxyPassword = modelServiceMethods.Encrypt(modelServiceProxy.ProxyPassword, "PROXY-KEY-PLACEHOLDER");
                 modelServiceMethods.SerializeProxyXML(modelServiceProxy, utils.ProxyFullName);
             }
             return modelServiceProxy;

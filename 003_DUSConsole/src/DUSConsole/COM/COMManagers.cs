@@ -1,4 +1,3 @@
-using RENVITIX.Common.Data;
 using RENVITIX.Common.Utils;
 using DUS.Plugin;
 using DUSCore;

@@ -65,7 +65,7 @@ namespace DUSConsole.View
         private int port = 0;
         private string serviceNameShort = null;
         private int defaultBroadcastPort = 0;
-        private IPAddress mcastAddress = IPAddress.Parse("224.168.100.2");
+        private IPAddress mcastAddress = IPAddress.Parse(new DUS.Plugin.Constants().DiscoveryAddress);
         #endregion
 
         #region Controlli

@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using RENVITIX.Common.Model;
 using RENVITIX.Common;
 using System.ComponentModel;
-using RENVITIX.Common.Service;
-using RENVITIX.Common.Compressor;
 using RENVITIX.Common.Utils;
 using RENVITIX.Common.Presenter;
 using System.IO;
