@@ -24,7 +24,6 @@ using RENVITIX.Common;
 using RENVITIX.Common.Model;
 using RENVITIX.Common.Utils;
 using DUS.Core.ProxyWS.Models;
-using DUS.DownloaderManager;
 using DUS.Plugin;
 
 using EventLog = System.Diagnostics.EventLog;
@@ -2036,7 +2035,7 @@ namespace DUService {
 
         public void Standalone_CheckUpdates(string _message, bool _isAll) {
             if (this.presenter != null) {
-                presenter.CheckUpdates(null, new StringBuilder(_message), null, null, _isAll);
+                presenter.CheckUpdates(null, new StringBuilder(_message), null, null, _isAll, false, RENVITIX.Common.RequestType.AUTO);
 
                 List<RENVITIX.Common.Model.DUSSection> sectionArchived = Standalone_GetSectionByStatus(QueueSectionStatus.Archived);
                 List<RENVITIX.Common.Model.DUSSection> sectionNextToDowload = Standalone_GetSectionByStatus(QueueSectionStatus.NextToDownload);

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 
 using RENVITIX.Common.Model;
 using RENVITIX.Common.Utils;
-using DUS.DownloaderManager.Core;
 using DUS.Plugin;
 using DUS.Core.ProxyWS;
 using Console = RENVITIX.Common.Utils.Console;
@@ -59,10 +58,10 @@ namespace DUService.BackOffice
         /// <summary>
         /// Initializes a new instance of the <see cref="DUService.BackOffice.BODNNManager"/> class.
         /// </summary>
-        /// <param name="modelServiceProxyParam">The proxy configuration and credential.</param>
-        public BODNNManager(ProxySetup modelServiceProxyParam)
+        /// <param name="anonymousProxy">The proxy configuration and credential.</param>
+        public BODNNManager(ProxySetup anonymousProxy)
         {
-            modelServiceProxy = modelServiceProxyParam;
+            modelServiceProxy = anonymousProxy;
         }
 
         /// <summary>

@@ -6,11 +6,9 @@ using System.Web.Services.Protocols;
 
 using RENVITIX.Common.Model;
 using RENVITIX.Common.Utils;
-using DUS.DownloaderManager.Core;
 using DUS.Core.ProxyWS.Models;
 using DUS.Plugin;
 using RENVITIX.Common;
-using DUS.Core;
 using DUS.Core.ProxyWS;
 using Console = RENVITIX.Common.Utils.Console;
 

@@ -10,7 +10,6 @@ using System.Threading;
 using RENVITIX.Common.Model;
 using System.IO;
 using System.Xml.Serialization;
-using DUS;
 using System.Net;
 using RENVITIX.Common;
 using Microsoft.Win32;
@@ -22,9 +21,6 @@ using System.Data;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using DUS.Plugin;
-using DUS.DownloaderManager.Callback;
-using DUS.DownloaderManager.ObjectModel;
-using DUS.DownloaderManager.ObjectModel.EC;
 using System.Web;
 using System.Globalization;
 
@@ -36,8 +32,8 @@ namespace DUService.Presenters
         private StreamWriter swLock = null;
 
         //Oggetto usato per la serializzazione del modello
-        private Main modelService;
-        public Main ModelService
+        private RENVITIX.Common.Model.Main modelService;
+        public RENVITIX.Common.Model.Main ModelService
         {
             get { return modelService; }
             set { modelService = value; }
@@ -2179,7 +2175,7 @@ namespace DUService.Presenters
                                                                 DUSProduct.LocalFileNameJob = Path.GetFileName(file);
                                                                 DUSProducts.Add(DUSProduct);
                                                                 //DIRECTORY DI DB DI DOWNLOAD PER DELETE
-                                                                cacheDir = Path.Combine(registrySharePathFullResult, "cache");
+                                                                cacheDir = Path.Combine(registrySharePathFullResult, "Cache");
                                                                 cacheDir = Path.Combine(cacheDir, productWithDynetOk.ProductCode);
                                                                 cacheDir = Path.Combine(cacheDir, Path.GetFileName(file));
                                                                 utils.DebugWrite(string.Format("File.Exists: {0}", cacheDir));
