@@ -1,6 +1,3 @@
-using RENVITIX.Common.Utils;
-using DUS.Plugin;
-using DUSCore;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1177,17 +1174,17 @@ namespace DUSConsole.COM
             utils.DebugWrite("Send...");
 
             // invia la richiesta al servizio        
-            if ((requestType == RENVITIX.Common.RequestType.Lock)
-                || (requestType == RENVITIX.Common.RequestType.Unlock)
-                || (requestType == RENVITIX.Common.RequestType.KeepAlive))
+            if ((requestType == RequestType.Lock)
+                || (requestType == RequestType.Unlock)
+                || (requestType == RequestType.KeepAlive))
             {
                 msgResult = presenterConsole.LockUnlock(msgRequest);
             }
 
             // elabora la risposta ottenuta
-            if ((requestType == RENVITIX.Common.RequestType.Lock)
-                || (requestType == RENVITIX.Common.RequestType.Unlock)
-                || (requestType == RENVITIX.Common.RequestType.KeepAlive))
+            if ((requestType == RequestType.Lock)
+                || (requestType == RequestType.Unlock)
+                || (requestType == RequestType.KeepAlive))
             {
                 resultSend = "";
                 try

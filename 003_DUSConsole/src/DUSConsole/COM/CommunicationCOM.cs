@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Collections;
-using DUS.Console.Scheduler;
-using DUS.Console.Logging;
-using System.ServiceProcess;
 
 namespace DUSConsole.COM
 {
@@ -355,6 +351,7 @@ namespace DUSConsole.COM
         KeepAlive,
         DeleteFile,
         WriteDBNews,
-        CleanCacheAll
+        CleanCacheAll,
+        CheckUpdatesByStatusInf
     }
 }

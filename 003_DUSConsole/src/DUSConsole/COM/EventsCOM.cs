@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using DUS.Console.Scheduler;
-using DUS.Console.Logging;
-using System.ServiceProcess;
 
 
 namespace DUSConsole.COM
@@ -58,7 +55,7 @@ namespace DUSConsole.COM
                 watcherManifest.IncludeSubdirectories = false;
                 watcherManifest.Path = pathWatcherManifest;
 
-                watcherManifest.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+                watcherManifest.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
 
                 watcherManifest.Filter = "notification.txt";
 
