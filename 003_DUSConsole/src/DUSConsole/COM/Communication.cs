@@ -154,20 +154,13 @@ namespace DUSConsole.COM
         /// </summary>
         public DUSQueueInfos GetQueueInfo(DUSProduct dusProduct, bool checkFileSystem, bool checkBackoffice, bool checkAll, DUSRequests dusRequests)
         {
-            lastError = string.Empty;
             DUSQueueInfos dusQueueInfos = new DUSQueueInfos();
             dusQueueInfos.List = new List<DUSQueueInfo>();
-            try
+            string daShare = GetDaShare();
+            List<RENVITIX.Common.Model.DUSSection> sections = daShare == null ? null : new RENVITIX.Common.Utils.Database(utils).GetAllSection(daShare);
+            if (sections != null)
             {
-                List<RENVITIX.Common.Model.DUSSection> sections = new RENVITIX.Common.Utils.Database(utils).GetAllSection(GetDaShare());
-                if (sections != null)
-                {
-                    dusQueueInfos.List = queueInfos(sections.FindAll(s => isSameProduct(dusProduct, s)), checkFileSystem);
-                }
-            }
-            catch (Exception ex)
-            {
-                lastError = ex.Message;
+                dusQueueInfos.List = queueInfos(sections.FindAll(s => isSameProduct(dusProduct, s)), checkFileSystem);
             }
 
             if (checkBackoffice)
@@ -183,9 +176,10 @@ namespace DUSConsole.COM
             lastError = string.Empty;
             try
             {
+                string daShare = IsStandalone ? null : GetDaShare();
                 List<RENVITIX.Common.Model.DUSSection> sections = IsStandalone
                     ? standalone().Standalone_GetSectionByStatus(RENVITIX.Common.Model.QueueSectionStatus.Working)
-                    : new RENVITIX.Common.Utils.Database(utils).GetWorkingSection(GetDaShare());
+                    : daShare == null ? null : new RENVITIX.Common.Utils.Database(utils).GetWorkingSection(daShare);
                 return sections != null && sections.Exists(s => isSameProduct(dusProduct, s));
             }
             catch (Exception ex)
@@ -458,9 +452,15 @@ namespace DUSConsole.COM
         /// </summary>
         public bool IsDaShareWritableByConsole()
         {
+            string daShare = GetDaShare();
+            if (daShare == null)
+            {
+                return false;
+            }
+
             try
             {
-                string dirNameFileName = Path.Combine(GetDaShare(), Guid.NewGuid().ToString() + ".txt");
+                string dirNameFileName = Path.Combine(daShare, Guid.NewGuid().ToString() + ".txt");
                 File.AppendAllText(dirNameFileName, "IsDaShareWritableByConsole - Test di scrittura");
                 File.Delete(dirNameFileName);
                 return true;
