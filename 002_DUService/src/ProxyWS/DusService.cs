@@ -8,7 +8,9 @@
 //   SetCurrentVersionBranded(brand, productCode, serialNumber, version, releaseDate), GetUpdatesByStatusINF(statusFile, code).
 //   Arrays are wrapped: <clientStatus><ClientStatus>..</ClientStatus></clientStatus>, <GetUpdatesResult><SectionUpdateInfo>..,
 //   <ProbeResult><string>..</string></ProbeResult>.
-//   Faults: the callers read <detail><px:... px:code=".." px:message=".."/></detail> (prefix "px").
+//   Enums travel as names (PackageType "Dynet"; Result "DusDownloadOk", "DusDownloadError", "STATUS_REVOKED").
+//   Faults: the callers read <detail><px:err xmlns:px=".." px:code=".." px:message=".."/></detail>: prefix "px",
+//   and no whitespace before that element (Mono keeps it as the detail's first child).
 // The ProxySetup argument is applied here to the request and never sent. GetFeeds/GetPills are plain HTTP GETs of the url.
 using System;
 using System.Net;
