@@ -744,9 +744,8 @@ namespace DUService.Database
             section.NumProduct = numProduct;
             section.Brand = request["br"];
             section.UpdateType = updateType;
-            section.TimeStart = DateTime.Now;
             section.Site = 0;
-            section.SiteMax = u.Sites.Length - 1;
+            section.SiteMax = u.Sites.Length;
 
             QueueSectionUpdateInfo info = new QueueSectionUpdateInfo();
             info.PackageDir = u.PackageDir;
