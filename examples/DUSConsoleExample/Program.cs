@@ -97,7 +97,8 @@ class Program
             Console.WriteLine("Unlock: " + communicationLock.Unlock());
         }
 
-        using (Communication standalone = new Communication { IsStandalone = true, RootDaShareTmp = Path.Combine(Path.GetTempPath(), "dus-example-standalone") })
+        string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dus-example-standalone")).FullName;
+        using (Communication standalone = new Communication { IsStandalone = true, RootDaShareTmp = root })
         {
             current = standalone;
             Print("Standalone CheckUpdates", () => { standalone.CheckUpdates(request); return ""; });

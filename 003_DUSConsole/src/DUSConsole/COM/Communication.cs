@@ -233,18 +233,19 @@ namespace DUSConsole.COM
 
         public void CleanCache(DUSCleanCache dusCleanCache)
         {
+            // CLEAN|pc, CLEANVERSION|pc|version, CLEANVERSIONBRAND|brand|pc|version
             StringBuilder msgRequest = new StringBuilder();
             if (string.IsNullOrEmpty(dusCleanCache.VersionGreaterThan))
             {
                 msgRequest.AppendFormat("CLEAN|{0}", dusCleanCache.ProductCode);
             }
+            else if (string.IsNullOrEmpty(dusCleanCache.Brand))
+            {
+                msgRequest.AppendFormat("CLEANVERSION|{0}|{1}", dusCleanCache.ProductCode, dusCleanCache.VersionGreaterThan);
+            }
             else
             {
-                msgRequest.AppendFormat("{0}|{1}|{2}|{3}|{4}|{5}", string.IsNullOrEmpty(dusCleanCache.Brand) ? "CLEANVERSION" : "CLEANVERSIONBRAND", dusCleanCache.ProductCode, dusCleanCache.LineCode, dusCleanCache.Extension, dusCleanCache.VersionGreaterThan, dusCleanCache.DeleteNoZipFiles);
-                if (!string.IsNullOrEmpty(dusCleanCache.Brand))
-                {
-                    msgRequest.AppendFormat("|{0}", dusCleanCache.Brand);
-                }
+                msgRequest.AppendFormat("CLEANVERSIONBRAND|{0}|{1}|{2}", dusCleanCache.Brand, dusCleanCache.ProductCode, dusCleanCache.VersionGreaterThan);
             }
 
             send(msgRequest, RequestType.CleanCache);
@@ -409,7 +410,8 @@ namespace DUSConsole.COM
 
         public string GetVersionWebService()
         {
-            return send(new StringBuilder(), RequestType.GetVersionWebService) > 0 ? resultSend[0] : null;
+            // "|PASS|" when the backoffice gives no version
+            return send(new StringBuilder(), RequestType.GetVersionWebService) > 0 && resultSend.Count > 0 ? resultSend[0] : null;
         }
 
         /// <summary>
