@@ -157,7 +157,7 @@ namespace DUSConsole.View
         }
 
         /// <summary>
-        /// Same request as StartUnicast, sent to the fixed multicast group on
+        /// Same request as StartUnicast, sent to the discovery group (setting DiscoveryAddress) on
         /// SOLROTIADefaultBroadcastPort.
         /// </summary>
         public void StartMulticast()
@@ -517,7 +517,7 @@ namespace DUSConsole.View
                 // dissecto messaggio
                 string[] arrayMessageReceived = messageSend.Split('|');
                 // Reply layout: [0] service name, [1] "EXTSERVER", [2] "address:port" entries
-                // separated by ';', [4] name, then optional [5] products and [6] customers.
+                // separated by ';', [4] name, then optional [5] customers and [6] products.
                 if (arrayMessageReceived.Length >= 5)
                 {
                     if (arrayMessageReceived[0] == this.serviceNameShort)
@@ -534,15 +534,15 @@ namespace DUSConsole.View
                                 StringBuilder stringbuilderClientName = new StringBuilder(arrayMessageReceived[4]);
                                 currSOLROTIAServer.Name = stringbuilderClientName.Replace("\0", String.Empty).ToString();
 
-                                if (arrayMessageReceived.Length >= 6)
+                                if (arrayMessageReceived.Length >= 7)
                                 {
-                                    StringBuilder stringbuilderProducts = new StringBuilder(arrayMessageReceived[5]);
+                                    StringBuilder stringbuilderProducts = new StringBuilder(arrayMessageReceived[6]);
                                     currSOLROTIAServer.Products = stringbuilderProducts.Replace("\0", String.Empty).ToString(); ;
                                     stringbuilderProducts = null;
                                 }
-                                if (arrayMessageReceived.Length >= 7)
+                                if (arrayMessageReceived.Length >= 6)
                                 {
-                                    StringBuilder stringbuilderCustomer = new StringBuilder(arrayMessageReceived[6]);
+                                    StringBuilder stringbuilderCustomer = new StringBuilder(arrayMessageReceived[5]);
                                     currSOLROTIAServer.Customers = stringbuilderCustomer.Replace("\0", String.Empty).ToString(); ;
                                     stringbuilderCustomer = null;
                                 }

@@ -354,7 +354,7 @@ namespace DUSConsole.View
                 // settings, so the array must hold at least two entries.
                 frmpp.ProxySetupInfoService = proxySetupInfo[1];
 
-                string aa = frmpp.ProxySetupInfoService.ProxySet;
+                string aa = frmpp.ProxySetupInfoService.ProxySet.ToString();
                 proxySetupInfo = null;
 
                 result = frmpp.ShowDialog(this);

@@ -175,36 +175,36 @@ namespace DUSConsole.View
                 this.status = value;
                 switch (this.status)
                 {
-                    case QueueSectionStatus.DownloadError:
+                    case QueueSectionStatus.Error:
                         UpdateStatus_pictureBox1(Properties.Resources.package_error);
                         UpdateStatus_pictureBox1Master(Properties.Resources.package_error);
                         UpdateStatus_progressBar1(false);
                         break;
-                    case QueueSectionStatus.DownloadSuccess:
+                    case QueueSectionStatus.Finished:
                         UpdateStatus_pictureBox1(Properties.Resources.package_ok);
                         UpdateStatus_pictureBox1Master(Properties.Resources.package_ok);
                         UpdateStatus_progressBar1(false);
                         break;
-                    case QueueSectionStatus.DownloadWaiting:
+                    case QueueSectionStatus.Queued:
                         UpdateStatus_pictureBox1(Properties.Resources.package_waiting);
                         UpdateStatus_pictureBox1Master(Properties.Resources.package_waiting);
                         UpdateStatus_progressBar1(false);
                         break;
                     // Uses the waiting icon.
-                    case QueueSectionStatus.DownloadWorking:
+                    case QueueSectionStatus.Processing:
                         UpdateStatus_pictureBox1(Properties.Resources.package_waiting);
                         UpdateStatus_pictureBox1Master(Properties.Resources.package_waiting);
                         UpdateStatus_progressBar1(false);
                         break;
                     // Hides the counter and shows the bar. Set Progress after this, because values
                     // set while the bar was hidden were not kept.
-                    case QueueSectionStatus.DownloadProgress:
+                    case QueueSectionStatus.Working:
                         UpdateStatus_textBox1(false);
                         UpdateStatus_progressBar1(true);
                         UpdateStatus_pictureBox1(Properties.Resources.package_download);
                         UpdateStatus_pictureBox1Master(Properties.Resources.package_download);
                         break;
-                    case QueueSectionStatus.ErrorShort:
+                    case QueueSectionStatus.Info:
                         UpdateStatus_textBox1(false);
                         UpdateStatus_progressBar1(true);
                         UpdateStatus_pictureBox1(Properties.Resources.information);
