@@ -745,7 +745,7 @@ namespace DUService.Database
             section.Brand = request["br"];
             section.UpdateType = updateType;
             section.Site = 0;
-            section.SiteMax = u.Sites.Length;
+            section.SiteMax = u.Sites.Length - 1;
 
             QueueSectionUpdateInfo info = new QueueSectionUpdateInfo();
             info.PackageDir = u.PackageDir;

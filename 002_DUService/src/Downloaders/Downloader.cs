@@ -146,16 +146,19 @@ namespace DUService.Downloaders
         {
             lock (jobsLock)
             {
+                List<DUSSection> moved = new List<DUSSection>();
                 foreach (Job job in jobs.FindAll(j => j.Download.State == Error))
                 {
                     DUSSection section = job.Section;
-                    section.Site++;
-                    if (section.Site >= section.SiteMax)
+                    // la sezione passa al sito seguente una volta sola per controllo, anche con più file in errore
+                    if (!moved.Contains(section))
                     {
-                        section.Retry++;
-                        if (section.Retry < MaxRetry)
+                        moved.Add(section);
+                        section.Site++;
+                        if (section.Site > section.SiteMax)
                         {
-                            section.Site = 0;
+                            section.Retry++;
+                            section.Site = section.Retry < MaxRetry ? 0 : section.SiteMax;
                         }
                     }
                     if (section.Retry >= MaxRetry)
