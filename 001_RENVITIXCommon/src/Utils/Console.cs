@@ -77,10 +77,7 @@ namespace RENVITIX.Common.Utils
         public void Initialize()
         {
             string root = ConfigurationManager.AppSettings["DataFolder"];
-            if (string.IsNullOrEmpty(root))
-            {
-                root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            }
+            root = string.IsNullOrEmpty(root) ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) : Path.GetFullPath(root);
 
             bool isService = string.Equals(InstallType, "SERVICE", StringComparison.OrdinalIgnoreCase);
             string dir = Path.Combine(root, brandName, suiteName, serviceNameShort, isService ? "Service" : "Console");
