@@ -20,7 +20,8 @@ class Program
         Print("GetConfigService", () => com.GetConfigService());
 
         Events events = new Events();
-        events.OnDone += (status, message) => Console.WriteLine("OnDone: " + status + " / " + message);
+        ManualResetEvent done = new ManualResetEvent(false);
+        events.OnDone += (status, message) => { Console.WriteLine("OnDone: " + status + " / " + message); done.Set(); };
 
         DUSRequests request = new DUSRequests { Code = customer, ProductCode = product, LineCode = line, Extension = extension, NumProduct = "1" };
         request.AddItem(new DUSRequestModule { Code = "0000", Version = "00100000000" });
@@ -66,7 +67,7 @@ class Program
 
         DUSFeed feed = new DUSFeed { CustomerCode = customer, ProductCode = product, LineCode = line, Extension = extension, ProductDescription = product, Brand = "Melreno" };
         DUSPill pill = new DUSPill { CustomerCode = customer, ProductCode = product, LineCode = line, Extension = extension, ProductDescription = product, Brand = "Melreno" };
-        DUSCustomFeed customFeed = new DUSCustomFeed { Title = product, Url = new DUS.Plugin.Constants().rssUrl };
+        DUSCustomFeed customFeed = new DUSCustomFeed { Title = product, Url = new Uri(new Uri(new DUS.Plugin.Constants().rssUrl), "/feeds/custom.xml").ToString() };
         Print("AddNews", () => com.AddNews(feed));
         Print("DownloadNews", () => com.DownloadNews());
         Print("GetNewsFullname", () => com.GetNewsFullname(feed));
@@ -105,6 +106,7 @@ class Program
             Print("Standalone IsDownloadInProgress", () => standalone.IsDownloadInProgress(dusProduct));
             Print("Standalone GetQueueInfo", () => Infos(standalone.GetQueueInfo(dusProduct, true, false, false, request)));
         }
+        Console.WriteLine("OnDone within 60 s: " + done.WaitOne(60000));
         com.Dispose();
     }
 
