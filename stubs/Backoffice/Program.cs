@@ -131,7 +131,8 @@ namespace Backoffice
                         Record(method, customer, call.Descendants(Ns + "SectionStatus"));
                         break;
                     case "GetUpdatesByStatusINF":
-                        result = Sections(data, Customer(data, (string)call.Element(Ns + "code")), StatusINF((string)call.Element(Ns + "statusFile")), false).ToList();
+                        XElement statusINF = StatusINF((string)call.Element(Ns + "statusFile"));
+                        result = Sections(data, Customer(data, (string)statusINF.Element(Ns + "CustomerCode")), statusINF, false).ToList();
                         break;
                     default:
                         throw new Fault(ErrorType.Err_Generic, "Metodo sconosciuto: " + method);
@@ -238,12 +239,12 @@ namespace Backoffice
         }
 
         /// <summary>
-        /// The status file of GetUpdatesByStatusINF: lines key=value, Brand, ProductCode, LineCode and Extension of the
-        /// product, every other key a module code with its version.
+        /// The status file of GetUpdatesByStatusINF: lines key=value, CustomerCode, Brand, ProductCode, LineCode and
+        /// Extension of the product, every other key a module code with its version. The code argument is not used.
         /// </summary>
         private static XElement StatusINF(string base64)
         {
-            string[] productKeys = { "Brand", "ProductCode", "LineCode", "Extension" };
+            string[] productKeys = { "CustomerCode", "Brand", "ProductCode", "LineCode", "Extension" };
             return new XElement(Ns + "ClientStatus", Encoding.UTF8.GetString(Convert.FromBase64String(base64))
                 .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => line.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2)

@@ -2705,6 +2705,26 @@ namespace DUService.Presenters
                         CheckUpdates(null, new System.Text.StringBuilder(dd.ProductRequest), null, message, isAll, isToQueue, RequestType.SECTION);
                     }
                     break;
+                case "CHECKUPDATESBYSTATUSINF":
+                    // pcs[0]: il file di stato (status.inf) del prodotto
+                    using (DUService.BackOffice.BOManager manager = new DUService.BackOffice.BOManager(getModelProxy()))
+                    {
+                        manager.CurrentServiceVersion = CurrentServiceVersion;
+                        manager.Constants = constants;
+                        manager.Utils = utils;
+                        manager.DbManager = dbManager;
+                        manager.Initialize();
+                        DUS.Core.ProxyWS.Models.SectionUpdateInfo[] sectionUpdateInfos = manager.GetUpdatesByStatusInfo(pcs[0]);
+                        if (sectionUpdateInfos != null)
+                        {
+                            foreach (DUS.Core.ProxyWS.Models.SectionUpdateInfo u in sectionUpdateInfos)
+                            {
+                                if (string.IsNullOrEmpty(u.ProductCode)) u.ProductCode = u.Extension;
+                            }
+                            AddToQueue(sectionUpdateInfos, GetMelrenoShareDUS(), "", "", "");
+                        }
+                    }
+                    break;
             }
             return ret;
         }        

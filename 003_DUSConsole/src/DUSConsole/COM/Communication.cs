@@ -310,8 +310,8 @@ namespace DUSConsole.COM
                             {
                                 DUSServer dusServer = new DUSServer();
                                 dusServer.Name = arrayMessageReceived[4];
-                                dusServer.Products = arrayMessageReceived.Length >= 6 ? arrayMessageReceived[5] : null;
-                                dusServer.Customers = arrayMessageReceived.Length >= 7 ? arrayMessageReceived[6] : null;
+                                dusServer.Customers = arrayMessageReceived.Length >= 6 ? arrayMessageReceived[5] : null;
+                                dusServer.Products = arrayMessageReceived.Length >= 7 ? arrayMessageReceived[6] : null;
                                 string[] addressPort = listServer.Split(':');
                                 if (addressPort.Length >= 2)
                                 {
