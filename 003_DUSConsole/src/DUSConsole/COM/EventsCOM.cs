@@ -36,6 +36,7 @@ namespace DUSConsole.COM
 
         private FileSystemWatcher watcherManifest;
         private string pathWatcherManifest;
+        private DateTime lastWriteDone;
 
         #endregion
 
@@ -60,7 +61,7 @@ namespace DUSConsole.COM
                 watcherManifest.Filter = "notification.txt";
 
                 // Only Changed is handled, so creating, renaming or deleting notification.txt
-                // raises nothing. A single write may raise it more than once.
+                // raises nothing.
                 watcherManifest.Changed += new FileSystemEventHandler(watcherManifest_Changed);
 
                 // Start watching...
@@ -84,11 +85,19 @@ namespace DUSConsole.COM
                 // throws and that notification is lost.
                 string[] lines = File.ReadAllLines(e.FullPath);
 
+                // A write truncates and then writes, and each raises Changed: the empty file and a
+                // write already notified are skipped, so each write gives one OnDone.
+                DateTime lastWrite = File.GetLastWriteTimeUtc(e.FullPath);
+                if (lines.Length == 0 || lastWrite == lastWriteDone)
+                {
+                    return;
+                }
+                lastWriteDone = lastWrite;
+
                 string status = string.Empty;
                 string message = string.Empty;
 
-                // An empty file gives an empty status and message. Lines after the second are
-                // ignored.
+                // Lines after the second are ignored.
                 if(lines.Length >= 1)
                 {
                      status = lines[0];
