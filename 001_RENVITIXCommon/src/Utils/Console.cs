@@ -1,7 +1,6 @@
 namespace RENVITIX.Common.Utils
 {
     using System;
-    using System.Configuration;
     using System.IO;
     using System.Text;
 
@@ -76,7 +75,7 @@ namespace RENVITIX.Common.Utils
         /// </summary>
         public void Initialize()
         {
-            string root = ConfigurationManager.AppSettings["DataFolder"];
+            string root = DUS.Plugin.Constants.AppSetting("DataFolder");
             if (string.IsNullOrEmpty(root))
             {
                 root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);

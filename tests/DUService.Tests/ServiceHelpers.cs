@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+
+namespace DUService.Tests
+{
+    /// <summary>
+    /// Il timer di ServiceCore senza attese: un controllo diventa scaduto e il corpo del timer gira subito.
+    /// </summary>
+    internal static class ServiceTimer
+    {
+        internal static void Tick(ServiceCore core, string lastCheckField, TimeSpan ago)
+        {
+            Field(lastCheckField).SetValue(core, DateTime.Now - ago);
+            Call(core, "timerCheckDownloads_Elapsed", null, null);
+        }
+
+        internal static object Call(ServiceCore core, string method, params object[] args)
+        {
+            return typeof(ServiceCore).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core, args);
+        }
+
+        private static FieldInfo Field(string name)
+        {
+            return typeof(ServiceCore).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+        }
+    }
+
+    /// <summary>
+    /// Un'impostazione di appSettings per la durata di un test, scritta nel .config dei test che
+    /// DUS.Plugin.Constants rilegge a ogni lettura; il file è sostituito con un rename.
+    /// </summary>
+    internal sealed class AppSetting : IDisposable
+    {
+        private readonly string key;
+        private readonly string previous;
+
+        internal AppSetting(string key, string value)
+        {
+            this.key = key;
+            previous = Set(key, value);
+        }
+
+        public void Dispose()
+        {
+            Set(key, previous);
+        }
+
+        private static string Set(string key, string value)
+        {
+            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            XDocument config = XDocument.Load(file);
+            XElement settings = config.Root.Element("appSettings");
+            XElement add = settings.Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == key);
+            string previous = (string)add?.Attribute("value");
+            add?.Remove();
+            if (value != null)
+            {
+                settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+            }
+            config.Save(file + ".tmp");
+            File.Replace(file + ".tmp", file, null);
+            return previous;
+        }
+    }
+}
