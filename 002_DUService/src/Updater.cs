@@ -339,7 +339,7 @@ namespace DUService
         {
             // The updater must sit next to this assembly. CodeBase is a file URI, so Uri.LocalPath
             // turns it into a plain path.
-            return new System.Diagnostics.ProcessStartInfo() { WorkingDirectory = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath, FileName = "wyUpdate.exe" };
+            return new System.Diagnostics.ProcessStartInfo() { WorkingDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), FileName = "wyUpdate.exe" };
         }
 
         //********************************************

@@ -97,6 +97,97 @@ namespace DUService.Tests
             }
         }
 
+        [Fact]
+        public void TheTimerRefreshesFeedsPillsAndCustomFeedsAtRefreshTimeMinutes()
+        {
+            WriteNews(1, Product("PROD1", true), Custom());
+            try
+            {
+                ServiceTimer.Call(service.Core, "GetTsCheckFeeds");
+                ServiceTimer.Tick(service.Core, "dtLastCheckNewsPills", TimeSpan.FromSeconds(40));
+                Assert.False(Directory.Exists(Path.Combine(service.Share, "DFS")));
+
+                ServiceTimer.Tick(service.Core, "dtLastCheckNewsPills", TimeSpan.FromSeconds(70));
+                Assert.Contains("Notizia del prodotto uno", File.ReadAllText(Dfs("Feeds", "Melreno_1001_PROD1_LIN1_EXT1.xml")));
+                Assert.Contains("Pillola uno", File.ReadAllText(Dfs("Pills", "Melreno_1001_PROD1_LIN1_EXT1.xml")));
+                Assert.Contains("Voce del feed personalizzato", File.ReadAllText(Dfs("CustomFeeds", "Personale.xml")));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(service.DirectoryDUS, "news.xml"));
+                ServiceTimer.Call(service.Core, "GetTsCheckFeeds");
+            }
+        }
+
+        [Fact]
+        public void OnlyEnabledProductsWithSomethingNewerThanTheirFileAreDue()
+        {
+            WriteNews(15, Product("PROD1", true), Product("PROD2", false));
+            string pills = Dfs("Pills", "Melreno_1001_PROD1_LIN1_EXT1.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(pills));
+            File.WriteAllText(pills, "locale");
+
+            ServiceTimer.Tick(service.Core, "dtLastCheckNewsPills", TimeSpan.FromHours(1));
+
+            Assert.True(File.Exists(Dfs("Feeds", "Melreno_1001_PROD1_LIN1_EXT1.xml")));
+            Assert.Equal("locale", File.ReadAllText(pills));
+            Assert.False(File.Exists(Dfs("Feeds", "Melreno_1002_PROD2_LIN2_EXT2.xml")));
+        }
+
+        [Fact]
+        public void NothingIsFetchedInTheBlockedNewsHours()
+        {
+            WriteNews(15, Product("PROD1", true));
+            int hour = DateTime.Now.Hour;
+            using (new AppSetting("TransmissionNewsBlockFromHour", hour.ToString()))
+            using (new AppSetting("TransmissionNewsBlockToHour", ((hour + 2) % 24).ToString()))
+            using (var client = service.NewClient())
+            {
+                ServiceTimer.Tick(service.Core, "dtLastCheckNewsPills", TimeSpan.FromHours(1));
+                client.Methods.Feed_Action(new StringBuilder("DOWNLOADALL" + Prod1));
+                Assert.False(Directory.Exists(Path.Combine(service.Share, "DFS", "Feeds")));
+            }
+        }
+
+        [Fact]
+        public void FeedsAndPillsFallBackToRssUrl2()
+        {
+            WriteNews(15, Product("PROD1", true));
+            using (new AppSetting("rssUrl", "http://127.0.0.1:1/News.aspx"))
+            using (var client = service.NewClient())
+            {
+                client.Methods.Feed_Action(new StringBuilder("DOWNLOADALL" + Prod1));
+                client.Methods.Pill_Action(new StringBuilder("DOWNLOADALL" + Prod1));
+            }
+            Assert.Contains("<item>", File.ReadAllText(Dfs("Feeds", "Melreno_1001_PROD1_LIN1_EXT1.xml")));
+            Assert.Contains("</category>", File.ReadAllText(Dfs("Pills", "Melreno_1001_PROD1_LIN1_EXT1.xml")));
+        }
+
+        private static DUSNewsProduct Product(string productCode, bool isEnabled)
+        {
+            string n = productCode.Substring(4);
+            return new DUSNewsProduct { Brand = "Melreno", CustomerCode = "100" + n, ProductCode = productCode, LineCode = "LIN" + n, Extension = "EXT" + n, IsFeed = true, IsPill = true, IsEnabled = isEnabled };
+        }
+
+        private static DUSNewsCustom Custom()
+        {
+            return new DUSNewsCustom { FeedTitle = "Personale", FeedUrl = "http://127.0.0.1:18090/feeds/custom.xml", IsEnabled = true };
+        }
+
+        private void WriteNews(int refreshTimeMinutes, params object[] items)
+        {
+            var news = new DUSNews();
+            news.DUSNewsScheduler.RefreshTimeMinutes = refreshTimeMinutes;
+            news.DUSNewsProducts.DUSNewsProduct = new System.Collections.Generic.List<DUSNewsProduct>(System.Linq.Enumerable.OfType<DUSNewsProduct>(items));
+            news.DUSNewsCustoms.DUSNewsCustom = new System.Collections.Generic.List<DUSNewsCustom>(System.Linq.Enumerable.OfType<DUSNewsCustom>(items));
+            new RENVITIX.Common.Utils.Database(CommonTests.NewUtils()).WriteDBNews(service.DirectoryDUS, news);
+        }
+
+        private string Dfs(string folder, string file)
+        {
+            return Path.Combine(service.Share, "DFS", folder, file);
+        }
+
         private DUSNews News()
         {
             return new RENVITIX.Common.Utils.Database(CommonTests.NewUtils()).ReadDBNews(service.DirectoryDUS);
