@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Serialization;
 using DUService.Downloaders;
@@ -68,11 +70,7 @@ namespace DUService.Tests
                 {
                     ServiceTimer.Call(service.Core, "CheckDownloadAutoUpdate");
                     Assert.True((bool)ServiceTimer.Call(service.Core, "CheckUpdateOffline"));
-                    for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Updated successfully")); i++)
-                    {
-                        Thread.Sleep(100);
-                    }
-                    Assert.StartsWith("Updated successfully", File.ReadAllText(log));
+                    WaitForSuccess(log);
                     Assert.Equal("Version=1.1.0", File.ReadAllLines(versionTxt)[0]);
 
                     // il successivo avvio legge il risultato una volta e non trova altro da applicare
@@ -83,6 +81,38 @@ namespace DUService.Tests
             finally
             {
                 File.WriteAllBytes(versionTxt, installed);
+            }
+        }
+
+        [Fact]
+        public void TheConsoleUpdaterChecksAndAppliesAConsoleUpdateFromTheShare()
+        {
+            string versionTxt = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Version.txt");
+            byte[] installed = File.ReadAllBytes(versionTxt);
+            string consoleUpd = Path.Combine(service.DirectoryDUS, "ConsoleUpd");
+            string log = Path.Combine(CommonTests.NewUtils().DirWorkFullName.ToString(), "DUS.UpdateConsoleOffline.log");
+            File.Delete(log);
+            try
+            {
+                ConsoleZip(consoleUpd, "1.0.0.0");
+                var updater = new DUSConsole.Updater(CommonTests.NewUtils(), null, null, service.Share, null);
+                Assert.Equal("Nessun aggiornamento disponibile.", Assert.Single(updater.Start("clientOffline.wyc").message));
+
+                // con un aggiornamento Start lancia wyUpdate e chiude il processo (Environment.Exit): qui i suoi due passi
+                ConsoleZip(consoleUpd, "1.2.0");
+                Assert.Equal(2, Call(updater, "CheckUpdateAvailableOffline", false));
+                Call(updater, "StartUpdateOffline");
+                WaitForSuccess(log);
+                Assert.Equal("Version=1.2.0", File.ReadAllLines(versionTxt)[0]);
+
+                var next = new DUSConsole.Updater(CommonTests.NewUtils(), null, null, service.Share, null);
+                Assert.Equal("Aggiornamento terminato", Assert.Single(next.Start("clientOffline.wyc").message));
+                Assert.False(File.Exists(log));
+            }
+            finally
+            {
+                File.WriteAllBytes(versionTxt, installed);
+                Directory.Delete(consoleUpd, true);
             }
         }
 
@@ -118,6 +148,32 @@ namespace DUService.Tests
                 selfDownloader.Start(new List<DUSProduct> { product });
             }
             return Files(ServiceUpd(share));
+        }
+
+        private static void WaitForSuccess(string log)
+        {
+            for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Updated successfully")); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.StartsWith("Updated successfully", File.ReadAllText(log));
+        }
+
+        private static object Call(DUSConsole.Updater updater, string method, params object[] args)
+        {
+            return typeof(DUSConsole.Updater).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(updater, args);
+        }
+
+        private static void ConsoleZip(string folder, string version)
+        {
+            Directory.CreateDirectory(folder);
+            string zip = Path.Combine(folder, "wyserverDUSConsole.zip");
+            File.Delete(zip);
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("Version.txt").Open()))
+            {
+                writer.WriteLine("Version=" + version);
+            }
         }
 
         private void WriteProducts(string request)

@@ -374,7 +374,7 @@ namespace DUSConsole
             // The working directory is the folder of the running assembly. CodeBase is a file:
             // URI, so Uri.LocalPath turns it into a local path. wyUpdate.exe is expected to be in
             // that folder.
-            startInfo.WorkingDirectory = new Uri(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)).LocalPath;
+            startInfo.WorkingDirectory = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             startInfo.FileName = "wyUpdate.exe";
 
             return startInfo;
