@@ -8,7 +8,7 @@ namespace DUService.Tests
 {
     /// <summary>
     /// Il backoffice sostitutivo (stubs/Backoffice, copiato accanto ai test con backoffice.xml e www)
-    /// su 127.0.0.1:18090 come vuole App.config: avviato una volta, fermato all'uscita dei test.
+    /// su 127.0.0.1:18090 come vuole App.config: avviato una volta, fermato quando xunit scarica il dominio dei test.
     /// </summary>
     internal static class BackofficeStandIn
     {
@@ -25,8 +25,14 @@ namespace DUService.Tests
                     return;
                 }
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Backoffice.exe");
-                process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, Port)) { UseShellExecute = false, RedirectStandardOutput = true });
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) => process.Kill();
+                process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, Port)) { UseShellExecute = false });
+                AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                };
                 for (int i = 0; i < 100; i++)
                 {
                     try

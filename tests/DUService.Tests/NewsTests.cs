@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using RENVITIX.Common;
 using RENVITIX.Common.Model;
 using Xunit;
 
@@ -20,6 +19,7 @@ namespace DUService.Tests
         {
             this.service = service;
             BackofficeStandIn.Start();
+            ServiceTimer.LastCheck(service.Core, "dtLastCheckNewsPills", TimeSpan.Zero);
             File.Delete(Path.Combine(service.DirectoryDUS, "news.xml"));
             if (Directory.Exists(Path.Combine(service.Share, "DFS")))
             {
@@ -146,6 +146,7 @@ namespace DUService.Tests
                 ServiceTimer.Tick(service.Core, "dtLastCheckNewsPills", TimeSpan.FromHours(1));
                 client.Methods.Feed_Action(new StringBuilder("DOWNLOADALL" + Prod1));
                 Assert.False(Directory.Exists(Path.Combine(service.Share, "DFS", "Feeds")));
+                ServiceTimer.LastCheck(service.Core, "dtLastCheckNewsPills", TimeSpan.Zero);
             }
         }
 

@@ -13,8 +13,13 @@ namespace DUService.Tests
     {
         internal static void Tick(ServiceCore core, string lastCheckField, TimeSpan ago)
         {
-            Field(lastCheckField).SetValue(core, DateTime.Now - ago);
+            LastCheck(core, lastCheckField, ago);
             Call(core, "timerCheckDownloads_Elapsed", null, null);
+        }
+
+        internal static void LastCheck(ServiceCore core, string lastCheckField, TimeSpan ago)
+        {
+            Field(lastCheckField).SetValue(core, DateTime.Now - ago);
         }
 
         internal static object Call(ServiceCore core, string method, params object[] args)
