@@ -73,9 +73,13 @@ namespace DUService.Tests
                     WaitForSuccess(log);
                     Assert.Equal("Version=1.1.0", File.ReadAllLines(versionTxt)[0]);
 
-                    // il successivo avvio legge il risultato una volta e non trova altro da applicare
-                    Assert.False((bool)ServiceTimer.Call(service.Core, "CheckUpdateOffline"));
+                    // il successivo avvio (0: l'aggiornamento precedente è riuscito) legge il risultato una volta
+                    using (var updater = new Updater(CommonTests.NewUtils("SERVICE"), null))
+                    {
+                        Assert.Equal(0, updater.Start("clientOffline.wyc"));
+                    }
                     Assert.False(File.Exists(log));
+                    Assert.False((bool)ServiceTimer.Call(service.Core, "CheckUpdateOffline"));
                 }
             }
             finally
