@@ -18,7 +18,6 @@ namespace DUService.Tests
         public NewsTests(ServiceFixture service)
         {
             this.service = service;
-            BackofficeStandIn.Start();
             ServiceTimer.LastCheck(service.Core, "dtLastCheckNewsPills", TimeSpan.Zero);
             File.Delete(Path.Combine(service.DirectoryDUS, "news.xml"));
             if (Directory.Exists(Path.Combine(service.Share, "DFS")))

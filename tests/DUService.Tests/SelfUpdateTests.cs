@@ -26,7 +26,6 @@ namespace DUService.Tests
         public SelfUpdateTests(ServiceFixture service)
         {
             this.service = service;
-            BackofficeStandIn.Start();
             products = Path.Combine(service.DirectoryDUS, "products.xml");
             productsBefore = File.Exists(products) ? File.ReadAllBytes(products) : null;
             if (Directory.Exists(ServiceUpd(service.Share)))

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -34,8 +35,8 @@ namespace DUService.Tests
     }
 
     /// <summary>
-    /// Un'impostazione di appSettings per la durata di un test, scritta nel .config dei test che
-    /// DUS.Plugin.Constants rilegge a ogni lettura; il file è sostituito con un rename.
+    /// Un'impostazione di appSettings per la durata di un test: scritta nel .config dei test (il file è sostituito
+    /// con un rename), poi riletto da un nuovo sistema di configurazione (sotto Mono RefreshSection non lo rilegge).
     /// </summary>
     internal sealed class AppSetting : IDisposable
     {
@@ -67,6 +68,8 @@ namespace DUService.Tests
             }
             config.Save(file + ".tmp");
             File.Replace(file + ".tmp", file, null);
+            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            configSystem.SetValue(null, Activator.CreateInstance(configSystem.GetValue(null).GetType(), true));
             return previous;
         }
     }

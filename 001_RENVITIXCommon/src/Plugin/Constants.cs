@@ -91,25 +91,16 @@ namespace DUS.Plugin
         /// </summary>
         public string DiscoveryAddress { get { return Setting("DiscoveryAddress", "224.168.100.2"); } }
 
-        /// <summary>
-        /// Letto dal file .config a ogni chiamata: sotto Mono, dopo la prima chiamata SOAP o HttpUtility,
-        /// ConfigurationManager.AppSettings legge la configurazione web (vuota) di System.Web.
-        /// </summary>
-        internal static string AppSetting(string key)
-        {
-            return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
-        }
-
         private static string Setting(string key, string defaultValue)
         {
-            string value = AppSetting(key);
+            string value = ConfigurationManager.AppSettings[key];
             return string.IsNullOrEmpty(value) ? defaultValue : value;
         }
 
         private static int Setting(string key, int defaultValue)
         {
             int value;
-            return int.TryParse(AppSetting(key), out value) ? value : defaultValue;
+            return int.TryParse(ConfigurationManager.AppSettings[key], out value) ? value : defaultValue;
         }
 
         public void Dispose()

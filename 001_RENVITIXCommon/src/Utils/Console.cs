@@ -1,6 +1,7 @@
 namespace RENVITIX.Common.Utils
 {
     using System;
+    using System.Configuration;
     using System.IO;
     using System.Text;
 
@@ -75,7 +76,7 @@ namespace RENVITIX.Common.Utils
         /// </summary>
         public void Initialize()
         {
-            string root = DUS.Plugin.Constants.AppSetting("DataFolder");
+            string root = ConfigurationManager.AppSettings["DataFolder"];
             root = string.IsNullOrEmpty(root) ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) : Path.GetFullPath(root);
 
             bool isService = string.Equals(InstallType, "SERVICE", StringComparison.OrdinalIgnoreCase);
