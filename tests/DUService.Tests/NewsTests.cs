@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using RENVITIX.Common.Model;
 using Xunit;
@@ -178,8 +180,8 @@ namespace DUService.Tests
         {
             var news = new DUSNews();
             news.DUSNewsScheduler.RefreshTimeMinutes = refreshTimeMinutes;
-            news.DUSNewsProducts.DUSNewsProduct = new System.Collections.Generic.List<DUSNewsProduct>(System.Linq.Enumerable.OfType<DUSNewsProduct>(items));
-            news.DUSNewsCustoms.DUSNewsCustom = new System.Collections.Generic.List<DUSNewsCustom>(System.Linq.Enumerable.OfType<DUSNewsCustom>(items));
+            news.DUSNewsProducts.DUSNewsProduct = items.OfType<DUSNewsProduct>().ToList();
+            news.DUSNewsCustoms.DUSNewsCustom = items.OfType<DUSNewsCustom>().ToList();
             new RENVITIX.Common.Utils.Database(CommonTests.NewUtils()).WriteDBNews(service.DirectoryDUS, news);
         }
 
