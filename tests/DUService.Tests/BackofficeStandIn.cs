@@ -1,9 +1,7 @@
 using System;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 
 namespace DUService.Tests
@@ -26,13 +24,6 @@ namespace DUService.Tests
                 {
                     return;
                 }
-                // Mono: il primo client SOAP (o HttpUtility) mette il sistema di configurazione di System.Web, che in un
-                // dominio senza entry assembly, come quello dei test, non legge gli appSettings: scatta qui e si rimette il precedente.
-                FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-                object system = configSystem.GetValue(null);
-                new DUS.Core.ProxyWS.DusService().Dispose();
-                configSystem.SetValue(null, system);
-
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Backoffice.exe");
                 process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, Port)) { UseShellExecute = false });
                 AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
