@@ -1874,6 +1874,7 @@ namespace DUService {
                 tmpSocket = (Socket)this.workerSocketList[i];
                 if (tmpSocket != null) {
                     tmpSocket.Close();
+                    modelService.Infos[i].Open = false;
 
                     tmpSocket = null;
                 }

@@ -499,7 +499,7 @@ namespace DUService.Presenters
                 ret = RequestTypePlus.DUSCustomerActionNews;
                 if (requestTypeString.Length >= 2)
                 {
-                    extraData = new StringBuilder(requestTypeString[1]);
+                    extraData = new StringBuilder(string.Join(";", requestTypeString, 1, requestTypeString.Length - 1));
                 }
             }
             if (requestTypeString[0].StartsWith("LOCKUNLOCKPRODUCT") && (ret == 0))
