@@ -48,6 +48,7 @@ namespace DUService.Tests
 
         public ServiceFixture()
         {
+            BackofficeStandIn.Start();
             Directory.CreateDirectory(DirectoryDUS);
             Db = new DUService.Database.Manager { DirectoryDUS = DirectoryDUS, Utils = CommonTests.NewUtils() };
             Db.AddSectionToQueue(new[] { Section("PV", "http://127.0.0.1/", "v1.zip", "v2.zip", "v3.zip") }, "CC", "NP", "");

@@ -100,8 +100,9 @@ namespace DUService.Tests
                 ProxySetup read = client.Methods.ModelConsoleProxy;
                 Assert.Equal(new object[] { ProxySetType.Manual, "127.0.0.1", 3128, "dom", "u", "segreta" },
                     new object[] { read.ProxySet, read.ProxyAddress, read.ProxyPort, read.ProxyDomain, read.ProxyUser, read.ProxyPassword });
+                Assert.DoesNotContain("segreta", File.ReadAllText(service.ServiceUtils.ProxyFullName.ToString()));
+                Assert.Equal(1, client.Presenter.SetProxy(new ProxySetup()).Status);
             }
-            Assert.DoesNotContain("segreta", File.ReadAllText(service.ServiceUtils.ProxyFullName.ToString()));
         }
 
         [Fact]
