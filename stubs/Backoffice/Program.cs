@@ -4,7 +4,8 @@
 // Every answer is computed from the data file, read again on each request, and from the folder www beside it
 // (mirror files, probe files, AutoUpdate files). SetCurrentVersionBranded and SetSectionStatus are appended,
 // one line per call, to received.log beside the data file.
-// Usage: mono Backoffice.exe [port, default 8090] [data file, default backoffice.xml beside the exe]
+// Usage: mono Backoffice.exe [port, default 8090] [data file, default backoffice.xml beside the exe]; the tests run Main
+// on a thread of their own process.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -20,7 +21,7 @@ using Serialization = RENVITIX.Common.Utils.Serialization;
 
 namespace Backoffice
 {
-    internal static class Program
+    public static class Program
     {
         private static readonly XNamespace Ns = "http://tempuri.org/DUS/";
         private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
@@ -30,7 +31,7 @@ namespace Backoffice
         private static string dataFile;
         private static string www;
 
-        private static void Main(string[] args)
+        public static void Main(string[] args)
         {
             baseUrl = string.Format("http://127.0.0.1:{0}/", args.Length > 0 ? int.Parse(args[0]) : 8090);
             dataFile = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backoffice.xml"));

@@ -24,6 +24,7 @@ namespace DUService.Tests
 
         public ServiceFixture()
         {
+            BackofficeStandIn.Start();
             Share = Start(out ServiceCore core);
             Core = core;
         }

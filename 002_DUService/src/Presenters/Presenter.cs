@@ -975,7 +975,7 @@ namespace DUService.Presenters
                                                 oSectionUpdateInfo.Sites = new DUS.Core.ProxyWS.Models.SiteUpdateInfo[1];
                                                 oSectionUpdateInfo.Sites[0] = new DUS.Core.ProxyWS.Models.SiteUpdateInfo();
                                                 oSectionUpdateInfo.Sites[0].Name = "TestProxy";
-                                                oSectionUpdateInfo.Sites[0].URL = string.Format("{0}://{1}/", probeUri.Scheme, probeUri.Host);
+                                                oSectionUpdateInfo.Sites[0].URL = string.Format("{0}://{1}/", probeUri.Scheme, probeUri.Authority);
                                                 oSectionUpdateInfo.ProductCode = "TestProxy";
                                                 oSectionUpdateInfo.ProductDescription = "TestProxy";
                                                 oSectionUpdateInfo.LineCode = "";
