@@ -4,8 +4,7 @@
 // Every answer is computed from the data file, read again on each request, and from the folder www beside it
 // (mirror files, probe files, AutoUpdate files). SetCurrentVersionBranded and SetSectionStatus are appended,
 // one line per call, to received.log beside the data file.
-// Usage: mono Backoffice.exe [port, default 8090] [data file, default backoffice.xml beside the exe]; the tests run Main
-// on a thread of their own process.
+// Usage: mono Backoffice.exe [port, default 8090] [data file, default backoffice.xml beside the exe]
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -21,7 +20,7 @@ using Serialization = RENVITIX.Common.Utils.Serialization;
 
 namespace Backoffice
 {
-    public static class Program
+    internal static class Program
     {
         private static readonly XNamespace Ns = "http://tempuri.org/DUS/";
         private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
@@ -31,7 +30,7 @@ namespace Backoffice
         private static string dataFile;
         private static string www;
 
-        public static void Main(string[] args)
+        private static void Main(string[] args)
         {
             baseUrl = string.Format("http://127.0.0.1:{0}/", args.Length > 0 ? int.Parse(args[0]) : 8090);
             dataFile = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backoffice.xml"));
@@ -132,7 +131,8 @@ namespace Backoffice
                         Record(method, customer, call.Descendants(Ns + "SectionStatus"));
                         break;
                     case "GetUpdatesByStatusINF":
-                        result = Sections(data, Customer(data, (string)call.Element(Ns + "code")), StatusINF((string)call.Element(Ns + "statusFile")), false).ToList();
+                        XElement statusINF = StatusINF((string)call.Element(Ns + "statusFile"));
+                        result = Sections(data, Customer(data, (string)statusINF.Element(Ns + "CustomerCode")), statusINF, false).ToList();
                         break;
                     default:
                         throw new Fault(ErrorType.Err_Generic, "Metodo sconosciuto: " + method);
@@ -239,12 +239,12 @@ namespace Backoffice
         }
 
         /// <summary>
-        /// The status file of GetUpdatesByStatusINF: lines key=value, Brand, ProductCode, LineCode and Extension of the
-        /// product, every other key a module code with its version.
+        /// The status file of GetUpdatesByStatusINF: lines key=value, CustomerCode, Brand, ProductCode, LineCode and
+        /// Extension of the product, every other key a module code with its version. The code argument is not used.
         /// </summary>
         private static XElement StatusINF(string base64)
         {
-            string[] productKeys = { "Brand", "ProductCode", "LineCode", "Extension" };
+            string[] productKeys = { "CustomerCode", "Brand", "ProductCode", "LineCode", "Extension" };
             return new XElement(Ns + "ClientStatus", Encoding.UTF8.GetString(Convert.FromBase64String(base64))
                 .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => line.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -15,50 +13,17 @@ using Xunit;
 namespace DUService.Tests
 {
     /// <summary>
-    /// Il backoffice sostitutivo (stubs/Backoffice) nel processo dei test, sulla porta di UpdateServer in App.config,
-    /// con i dati copiati accanto ai test (backoffice.xml, www); received.log gli sta accanto.
-    /// </summary>
-    internal static class BackofficeStandIn
-    {
-        public static string DataFolder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
-
-        public static string ReceivedLog { get { return Path.Combine(DataFolder, "received.log"); } }
-
-        public static void Start()
-        {
-            // Mono: il primo SoapHttpClientProtocol mette il sistema di configurazione di System.Web, che in questo dominio
-            // (senza entry assembly) non legge gli appSettings del .config dei test; lo si fa scattare qui e si rimette il precedente.
-            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            object system = configSystem.GetValue(null);
-            new DUS.Core.ProxyWS.DusService();
-            configSystem.SetValue(null, system);
-
-            string baseUrl = new Uri(new Uri(new DUS.Plugin.Constants().UpdateServer), "/").AbsoluteUri;
-            new Thread(() => Backoffice.Program.Main(new[] { new Uri(baseUrl).Port.ToString(), Path.Combine(DataFolder, "backoffice.xml") })) { IsBackground = true }.Start();
-            UpdateJobsTests.Until(() =>
-            {
-                try
-                {
-                    new WebClient().DownloadString(baseUrl + "AutoUpdate/DUS/Last.txt");
-                    return true;
-                }
-                catch (WebException)
-                {
-                    return false;
-                }
-            }, () => Thread.Sleep(100));
-        }
-    }
-
-    /// <summary>
     /// I lavori di aggiornamento (issue 4) dal lato console (Methods, Presenter.Console) contro il servizio e il
-    /// backoffice sostitutivo. Il timer di 30 s del servizio e' fermato: i test eseguono il suo gestore (Tick).
+    /// backoffice sostitutivo (BackofficeStandIn; dati, www e received.log accanto ai test). Il timer di 30 s del servizio
+    /// e' fermato: i test eseguono il suo gestore (Tick).
     /// Dati del backoffice: cliente 1001 con PROD1 (PROD1_001 modulo M1, PROD1_002 modulo M2, PROD1_000 revocata),
     /// cliente 1002 con PROD2 (PROD2_001) e PRODERR (PRODERR_001, un file manca dal mirror).
     /// </summary>
     [Collection("Service")]
     public class UpdateJobsTests : IDisposable
     {
+        private static readonly string standIn = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string baseUrl = string.Format("http://127.0.0.1:{0}/", BackofficeStandIn.Port);
         private readonly ServiceFixture service;
         private readonly System.Timers.Timer timer;
         private readonly long receivedStart;
@@ -70,7 +35,7 @@ namespace DUService.Tests
             timer.Interval = TimeSpan.FromHours(1).TotalMilliseconds;
             // un giro del timer gia' partito finisce con Start()
             Until(() => timer.Enabled, () => Thread.Sleep(100));
-            receivedStart = File.Exists(BackofficeStandIn.ReceivedLog) ? new FileInfo(BackofficeStandIn.ReceivedLog).Length : 0;
+            receivedStart = File.Exists(Path.Combine(standIn, "received.log")) ? new FileInfo(Path.Combine(standIn, "received.log")).Length : 0;
         }
 
         /// <summary>
@@ -149,7 +114,7 @@ namespace DUService.Tests
             Assert.Equal(QueueSectionStatus.Finished, section.Status);
             Assert.Equal(new[] { "dynet.ok", "elenco.dav", "lista", "prod2_001.txt", "rep.log" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f));
             Assert.Empty(Directory.GetFiles(Path.Combine(service.DirectoryDUS, "PROD2")));
-            Assert.Equal(File.ReadAllText(Path.Combine(BackofficeStandIn.DataFolder, "www/mirror1/PROD2/001/prod2_001.txt")), File.ReadAllText(Path.Combine(dir, "prod2_001.txt")));
+            Assert.Equal(File.ReadAllText(Path.Combine(standIn, "www/mirror1/PROD2/001/prod2_001.txt")), File.ReadAllText(Path.Combine(dir, "prod2_001.txt")));
             DUSDownload product = Product("PROD2");
             Assert.Equal(dir, product.ProductDownloadPath);
             Assert.Equal("Prodotto due", product.ProductDescription);
@@ -202,10 +167,9 @@ namespace DUService.Tests
             }
 
             List<DUSSection> probes = Queue().FindAll(s => !before.Contains(s.SectionGuid));
-            string baseUrl = new Uri(new Uri(new DUS.Plugin.Constants().UpdateServer), "/").AbsoluteUri;
             Assert.Equal(new[] { baseUrl + "probe/probe.0.zip", baseUrl + "probe/probe.1.zip" }, probes.Select(s => s.SectionUpdateInfo.Updates[0].PackageUrl));
             Until(() => File.Exists(Path.Combine(dir, "dynet.ok")), Tick);
-            Assert.Equal(new FileInfo(Path.Combine(BackofficeStandIn.DataFolder, "www/probe/probe.0.zip")).Length, new FileInfo(Path.Combine(dir, "probe.0.zip")).Length);
+            Assert.Equal(new FileInfo(Path.Combine(standIn, "www/probe/probe.0.zip")).Length, new FileInfo(Path.Combine(dir, "probe.0.zip")).Length);
         }
 
         [Fact]
@@ -360,20 +324,14 @@ namespace DUService.Tests
         {
             string dir = CommonTests.TempDir();
             int hour = DateTime.Now.Hour;
-            SetBlockedHours(hour, (hour + 2) % 24);
-            try
+            using (new AppSetting("TransmissionBlockFromHour", hour.ToString()))
+            using (new AppSetting("TransmissionBlockToHour", ((hour + 2) % 24).ToString()))
+            using (var client = service.NewClient())
             {
-                using (var client = service.NewClient())
-                {
-                    Assert.Equal(-1, client.Presenter.PingToWeb(new StringBuilder()).Status);
-                    Assert.Equal(-1, client.Presenter.GetVersionWebService(new StringBuilder()).Status);
-                    Assert.Equal(-1, client.Presenter.SetCurrentVersion(new StringBuilder("1001|PROD1|SN-BLOCK|1.0|20240301")).Status);
-                    Check(client, Prod2V2(dir, "00000000000"), false);
-                }
-            }
-            finally
-            {
-                SetBlockedHours(null, null);
+                Assert.Equal(-1, client.Presenter.PingToWeb(new StringBuilder()).Status);
+                Assert.Equal(-1, client.Presenter.GetVersionWebService(new StringBuilder()).Status);
+                Assert.Equal(-1, client.Presenter.SetCurrentVersion(new StringBuilder("1001|PROD1|SN-BLOCK|1.0|20240301")).Status);
+                Check(client, Prod2V2(dir, "00000000000"), false);
             }
             Assert.Empty(PackageDirs(dir));
             Assert.DoesNotContain(Received(), l => l.Contains("SN-BLOCK"));
@@ -383,7 +341,7 @@ namespace DUService.Tests
 
         #region Aiuti
 
-        internal static void Until(Func<bool> condition, Action between)
+        private static void Until(Func<bool> condition, Action between)
         {
             DateTime end = DateTime.Now.AddSeconds(30);
             while (!condition())
@@ -404,8 +362,7 @@ namespace DUService.Tests
         private void Tick()
         {
             Thread.Sleep(50);
-            Field("dtLastCheckQueue").SetValue(service.Core, DateTime.MinValue);
-            typeof(ServiceCore).GetMethod("timerCheckDownloads_Elapsed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service.Core, new object[] { null, null });
+            ServiceTimer.Tick(service.Core, "dtLastCheckQueue", TimeSpan.FromDays(1));
         }
 
         /// <summary>
@@ -469,27 +426,10 @@ namespace DUService.Tests
 
         private List<string> Received()
         {
-            using (var stream = new FileStream(BackofficeStandIn.ReceivedLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var stream = new FileStream(Path.Combine(standIn, "received.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 stream.Position = receivedStart;
                 return new StreamReader(stream).ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            }
-        }
-
-        /// <summary>
-        /// La finestra di blocco delle trasmissioni negli appSettings che il servizio legge; null la toglie. Mono non rilegge
-        /// il .config (RefreshSection non fa nulla): si cambia la configurazione che tiene in memoria.
-        /// </summary>
-        private static void SetBlockedHours(int? from, int? to)
-        {
-            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system);
-            config.AppSettings.Settings.Remove("TransmissionBlockFromHour");
-            config.AppSettings.Settings.Remove("TransmissionBlockToHour");
-            if (from.HasValue)
-            {
-                config.AppSettings.Settings.Add("TransmissionBlockFromHour", from.ToString());
-                config.AppSettings.Settings.Add("TransmissionBlockToHour", to.ToString());
             }
         }
 
