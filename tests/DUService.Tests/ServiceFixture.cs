@@ -15,8 +15,7 @@ namespace DUService.Tests
 {
     /// <summary>
     /// Il servizio vero (ServiceCore) nel processo dei test, su una share in una cartella temporanea
-    /// registrata nel registro di Mono come farebbe l'installer. In coda: una sezione gia' scaricata
-    /// (PV, tre versioni) e una da scaricare (PD, due file) da un sito lento, che il timer di 30 s avvia.
+    /// registrata nel registro di Mono come farebbe l'installer. In coda una sezione gia' scaricata (PV, tre versioni).
     /// </summary>
     public class ServiceFixture : IDisposable
     {
@@ -41,11 +40,6 @@ namespace DUService.Tests
 
         public SlowSite Site { get; } = new SlowSite();
 
-        /// <summary>
-        /// GuidJob dei due file di PD, nell'ordine in cui il Downloader li scarica.
-        /// </summary>
-        public Guid[] Jobs { get; private set; }
-
         public ServiceFixture()
         {
             BackofficeStandIn.Start();
@@ -56,8 +50,6 @@ namespace DUService.Tests
             queue[0].Status = QueueSectionStatus.Finished;
             Db.WriteDB(queue);
             Core = Start();
-            Db.AddSectionToQueue(new[] { Section("PD", Site.Url, "a.zip", "b.zip") }, "CC", "NP", "");
-            Jobs = Array.ConvertAll(Db.ReadDBFull().Find(s => s.SectionUpdateInfo.ProductCode == "PD").SectionUpdateInfo.Updates, u => u.GuidJob);
         }
 
         /// <summary>
@@ -93,6 +85,19 @@ namespace DUService.Tests
                 PackageDir = productCode + "-1", SectionName = productCode, ProductCode = productCode, ProductDescription = productCode,
                 ReleaseDate = DateTime.Today, Sites = new[] { new SiteUpdateInfo { Name = "test", URL = siteUrl } }, Updates = updates
             };
+        }
+
+        /// <summary>
+        /// Accoda una sezione di due file (a.zip, b.zip) dal sito lento e fa girare il timer due volte: la prima chiude
+        /// la sezione di un test precedente, se i suoi job sono finiti; cosi' il Downloader ha i job della nuova.
+        /// I GuidJob sono nell'ordine in cui il Downloader li scarica; il test li chiude tutti prima di finire.
+        /// </summary>
+        public Guid[] Download(string productCode)
+        {
+            Db.AddSectionToQueue(new[] { Section(productCode, Site.Url, "a.zip", "b.zip") }, "CC", "NP", "");
+            ServiceTimer.Tick(Core, "dtLastCheckQueue", TimeSpan.FromDays(1));
+            ServiceTimer.Tick(Core, "dtLastCheckQueue", TimeSpan.FromDays(1));
+            return Array.ConvertAll(Db.ReadDBFull().Find(s => s.SectionUpdateInfo.ProductCode == productCode).SectionUpdateInfo.Updates, u => u.GuidJob);
         }
 
         public Client NewClient()
@@ -133,7 +138,7 @@ namespace DUService.Tests
     }
 
     /// <summary>
-    /// Il sito dei file di PD su 127.0.0.1: a ogni richiesta manda 10 MB piano (1 KB ogni 50 ms),
+    /// Il sito dei file da scaricare su 127.0.0.1: a ogni richiesta manda 10 MB piano (1 KB ogni 50 ms),
     /// cosi' il job resta in corso finche' il test non agisce.
     /// </summary>
     public class SlowSite : IDisposable

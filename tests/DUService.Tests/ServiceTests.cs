@@ -22,6 +22,7 @@ namespace DUService.Tests
         [Fact]
         public void ConsoleHandshakeAndGetDataBringTheModelWithTheDownloads()
         {
+            Guid[] jobs = service.Download("PG");
             using (var client = service.NewClient())
             {
                 Assert.True(client.Presenter.IsServiceConnected);
@@ -30,8 +31,9 @@ namespace DUService.Tests
                 {
                     Assert.True(second.Presenter.IsServiceLocked);
                 }
-                Assert.Equal(service.Site.Url + "a.zip", service.WaitJob(client, service.Jobs[0]).FileRemotePath);
-                service.WaitJob(client, service.Jobs[1]);
+                Assert.Equal(service.Site.Url + "a.zip", service.WaitJob(client, jobs[0], "Working").FileRemotePath);
+                service.WaitJob(client, jobs[1], "Queued");
+                Assert.Equal(1, client.Presenter.PerformActionJob("CANCEL", new List<Guid>(jobs)).Status);
             }
             using (var again = service.NewClient())
             {
@@ -71,7 +73,8 @@ namespace DUService.Tests
         [Fact]
         public void ActionsSuspendResumeCancelAndCompleteTheDownloaderJobs()
         {
-            Guid a = service.Jobs[0], b = service.Jobs[1];
+            Guid[] jobs = service.Download("PD");
+            Guid a = jobs[0], b = jobs[1];
             using (var client = service.NewClient())
             {
                 Func<string, Guid, int> act = (action, guid) => client.Presenter.PerformActionJob(action, new List<Guid> { guid }).Status;
