@@ -107,9 +107,9 @@ namespace RENVITIX.Common
 
         QueueAllUpd = QueueAllUpdates,
 
-        StartDownload = QueueUpdates,
+        StartDownload = CheckUpdates,
 
-        StartDownloadAll = QueueAllUpdates,
+        StartDownloadAll = CheckAllUpdates,
 
         QueueUpdForce = QueueUpdatesForced,
 
