@@ -1,12 +1,16 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using DUSConsole.COM;
+using DUSConsole.View;
 
 /// <summary>
 /// Plays the COM client of DUSConsole: Communication, CommunicationLock and Events for one product,
 /// against the running service. Prints what each member returns.
 /// Usage: DUSConsoleExample host:port CustomerCode ProductCode LineCode Extension [status.inf]
+/// or: DUSConsoleExample --show ucDownloads|ucDownloadsStandalone|ucDownloads1|ucProducts|ucBroadcast host:port
 /// </summary>
 class Program
 {
@@ -14,6 +18,11 @@ class Program
 
     static void Main(string[] args)
     {
+        if (args[0] == "--show")
+        {
+            ShowControl(args[1], args[2]);
+            return;
+        }
         string customer = args[1], product = args[2], line = args[3], extension = args[4];
         current = com = new Communication();
         com.SetConfigService(args[0]);
@@ -108,6 +117,71 @@ class Program
         }
         Console.WriteLine("OnDone within 60 s: " + done.WaitOne(60000));
         com.Dispose();
+    }
+
+    /// <summary>
+    /// Hosts one control in a Form, with a presenter wired as CommunicationLock wires it; the lists
+    /// are read again every 3 s.
+    /// </summary>
+    static void ShowControl(string control, string service)
+    {
+        current = com = new Communication();
+        com.SetConfigService(service);
+        string dus = com.GetDaShare();
+        DUS.Plugin.Constants constants = new DUS.Plugin.Constants();
+        RENVITIX.Common.Utils.Console utils = new RENVITIX.Common.Utils.Console(constants.BrandName, constants.SuiteName, constants.ServiceNameShort, constants.ServiceNameShortSOLROTIA) { InstallType = "Console" };
+        utils.Initialize();
+        RENVITIX.Common.Model.Main model = new RENVITIX.Common.Model.Main();
+        RENVITIX.Common.TCP.ModelTCP modelTCP = new RENVITIX.Common.TCP.ModelTCP(utils) { ModelConsole = model };
+        RENVITIX.Common.TCP.Console consoleTCP = new RENVITIX.Common.TCP.Console { ModelConsole = model, Utils = utils, ModelTCP = modelTCP };
+        consoleTCP.Initialize();
+        RENVITIX.Common.Model.Methods methods = new RENVITIX.Common.Model.Methods { ModelTCP = modelTCP, Utils = utils };
+        RENVITIX.Common.Presenter.Console presenter = new RENVITIX.Common.Presenter.Console { ModelConsole = model, Utils = utils, ConsoleTCP = consoleTCP, ModelConsoleMethods = methods, ModelTCP = modelTCP };
+        presenter.Initialize();
+        presenter.SOLROTIAMessageChanged += (sender, e) => Console.WriteLine(e.Message);
+        presenter.SOLROTIAMessageChangedFP += (sender, e) => Console.WriteLine(e.Message);
+        string err = string.Empty;
+        presenter.ConnectToService(ref err, constants.ServicePortTCPDefault, true);
+        Console.WriteLine("ConnectToService: {0} {1}", presenter.IsServiceConnected, err);
+
+        Form form = new Form { Text = control, Width = 900, Height = 500 };
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 3000 };
+        UserControl uc = null;
+        switch (control)
+        {
+            case "ucDownloads":
+                ucDownloads downloads = new ucDownloads { PresenterConsole = presenter, Utils = utils };
+                timer.Tick += delegate { presenter.GetModelConsole(); downloads.Downloads = methods.Model.Downloads; };
+                uc = downloads;
+                break;
+            case "ucDownloadsStandalone":
+                ucDownloadsStandalone standalone = new ucDownloadsStandalone { PresenterConsole = presenter, Utils = utils };
+                timer.Tick += delegate { presenter.GetModelConsole(); standalone.Downloads = methods.Model.Downloads; };
+                uc = standalone;
+                break;
+            case "ucDownloads1":
+                ucDownloads1 sections = new ucDownloads1();
+                timer.Tick += delegate { presenter.GetModelConsole(); sections.Show(new RENVITIX.Common.Utils.Database(utils).GetAllSection(dus), methods.Model.Downloads); };
+                uc = sections;
+                break;
+            case "ucProducts":
+                ucProducts products = new ucProducts { PresenterConsole = presenter, Utils = utils };
+                form.Shown += delegate { products.RefreshListView(Path.GetDirectoryName(dus), constants.ServiceNameShort); products.ReadAutoCheck(); };
+                uc = products;
+                break;
+            case "ucBroadcast":
+                ucBroadcast broadcast = new ucBroadcast { ServiceNameShort = constants.ServiceNameShort, SOLROTIADefaultBroadcastPort = constants.ServicePortUDPDefault };
+                broadcast.SOLROTIAToolStripItemClicked += delegate { presenter.ConnectToServiceSave(broadcast.Address, broadcast.Port); Console.WriteLine("Salvato: " + presenter.LoadPropertyServiceIP()); };
+                // solo unicast a 127.0.0.1: niente broadcast né multicast
+                form.Shown += delegate { broadcast.StartUnicast(IPAddress.Loopback); Thread.Sleep(1000); broadcast.Stop(); broadcast.Display(); };
+                uc = broadcast;
+                break;
+        }
+        uc.Dock = DockStyle.Fill;
+        form.Controls.Add(uc);
+        form.Shown += delegate { timer.Start(); };
+        Application.Run(form);
+        presenter.DisconnectFromService();
     }
 
     static void Print(string name, Func<object> call)

@@ -18,7 +18,7 @@ namespace DUSConsole.View
             get { return presenterConsole; }
             set { presenterConsole = value; }
         }
-        public RENVITIX.Common.Utils.Console Utils { get; internal set; }
+        public RENVITIX.Common.Utils.Console Utils { get; set; }
         /// <summary>
         /// Last accepted interval in minutes, restored on invalid input. It starts at "180", the
         /// text box default.
