@@ -86,8 +86,8 @@ namespace DUSConsole.View
                 foreach (Control c in panel1.Controls)
                 {
                     // Row names follow "ucList_{SectionGuid}_{PackageDir}". GetListToRemove splits
-                    // the name on '_' and compares the second and third parts, so both places must
-                    // keep this format.
+                    // the name at its first two '_' and compares the second and third parts, so both
+                    // places must keep this format.
                     if (c.Name == "ucList_" + section.SectionGuid.ToString() + "_" + section.SectionUpdateInfo.PackageDir)
                     {
                         userControlMaster = (ucListMin)c;
@@ -277,7 +277,7 @@ namespace DUSConsole.View
             foreach (Control c in panel1.Controls)
             {
                 found = false;
-                string[] names = c.Name.Split('_');
+                string[] names = c.Name.Split(new char[] { '_' }, 3);
                 // A name with fewer than three parts never matches a section, so that control is
                 // always removed.
                 if (names.Length >= 3)
