@@ -41,7 +41,7 @@ namespace DUService.Tests
         }
 
         /// <summary>
-        /// Annulla i job rimasti, fa finire le sezioni in corso e in coda e ridà al timer i suoi 30 s.
+        /// Annulla i job rimasti, fa finire le sezioni in corso, toglie dalla coda quelle in attesa e ridà al timer i suoi 30 s.
         /// </summary>
         public void Dispose()
         {
@@ -49,7 +49,9 @@ namespace DUService.Tests
             {
                 client.Presenter.PerformActionJob("CANCEL", Downloads(client).ConvertAll(d => d.GuidJob));
             }
-            Until(() => Queue().All(s => s.Status != QueueSectionStatus.Queued && s.Status != QueueSectionStatus.Working), Tick);
+            Until(() => Queue().All(s => s.Status != QueueSectionStatus.Working), Tick);
+            var dbManager = (DUService.Database.Manager)typeof(ServiceCore).GetField("dbManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service.Core);
+            dbManager.WriteDB(dbManager.ReadDBFull().FindAll(s => s.Status != QueueSectionStatus.Queued));
             timer.Interval = TimeSpan.FromSeconds(30).TotalMilliseconds;
         }
 
@@ -431,8 +433,7 @@ namespace DUService.Tests
         private void Tick()
         {
             Thread.Sleep(50);
-            typeof(ServiceCore).GetField("dtLastCheckQueue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(service.Core, DateTime.MinValue);
-            typeof(ServiceCore).GetMethod("timerCheckDownloads_Elapsed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service.Core, new object[] { null, null });
+            ServiceTimer.Tick(service.Core, "dtLastCheckQueue", TimeSpan.FromDays(1));
         }
 
         private static void Until(Func<bool> condition, Action between)
