@@ -499,7 +499,7 @@ namespace DUService.Presenters
                 ret = RequestTypePlus.DUSCustomerActionNews;
                 if (requestTypeString.Length >= 2)
                 {
-                    extraData = new StringBuilder(requestTypeString[1]);
+                    extraData = new StringBuilder(string.Join(";", requestTypeString, 1, requestTypeString.Length - 1));
                 }
             }
             if (requestTypeString[0].StartsWith("LOCKUNLOCKPRODUCT") && (ret == 0))
@@ -975,7 +975,7 @@ namespace DUService.Presenters
                                                 oSectionUpdateInfo.Sites = new DUS.Core.ProxyWS.Models.SiteUpdateInfo[1];
                                                 oSectionUpdateInfo.Sites[0] = new DUS.Core.ProxyWS.Models.SiteUpdateInfo();
                                                 oSectionUpdateInfo.Sites[0].Name = "TestProxy";
-                                                oSectionUpdateInfo.Sites[0].URL = string.Format("{0}://{1}/", probeUri.Scheme, probeUri.Host);
+                                                oSectionUpdateInfo.Sites[0].URL = string.Format("{0}://{1}/", probeUri.Scheme, probeUri.Authority);
                                                 oSectionUpdateInfo.ProductCode = "TestProxy";
                                                 oSectionUpdateInfo.ProductDescription = "TestProxy";
                                                 oSectionUpdateInfo.LineCode = "";
