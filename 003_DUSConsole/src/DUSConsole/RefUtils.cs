@@ -1,5 +1,15 @@
 using System;
 
+
+using System.Xml.Serialization;
+using System.Resources;
+using System.Net.NetworkInformation;
+
+
+using System.Windows.Forms;
+
+
+
 namespace DUSConsole
 {    
     /// <summary>

@@ -1,3 +1,5 @@
+using RENVITIX.Common.Utils;
+using DUS.Plugin;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Collections;
+using System.ServiceProcess;
 
 namespace DUSConsole.COM
 {
