@@ -276,19 +276,7 @@ namespace RENVITIX.Common.Model
 
         NextToDownload = 7,
 
-        Processing = 8,
-
-        DownloadError = 9,
-
-        DownloadSuccess = 10,
-
-        DownloadWaiting = 11,
-
-        DownloadWorking = 12,
-
-        DownloadProgress = 13,
-
-        ErrorShort = 14
+        Processing = 8
     }
 
     /// <summary>
