@@ -439,6 +439,13 @@ namespace DUService
         #region IDisposable
         public void Dispose()
         {
+            // This class disposes the Console it was given, so the caller must not use it
+            // afterwards.
+            if (this.utils != null)
+            {
+                this.utils.Dispose();
+                this.utils = null;
+            }
             if (this.proxy != null)
             {
                 this.proxy = null;

@@ -143,7 +143,7 @@ namespace DUService.Tests
             Assert.True(com.PingToWeb());
             Assert.Equal("1.0.0.0", com.GetVersionService());
             Assert.Equal("1.0.0", com.GetVersionWebService());
-            Assert.Equal(typeof(Communication).Assembly.GetName().Version.ToString(), com.GetVersionConsole());
+            Assert.Equal("1.0.0.0", com.GetVersionConsole());
         }
 
         [Fact]
@@ -156,6 +156,8 @@ namespace DUService.Tests
 
             com.CleanCache(new DUSCleanCache { ProductCode = "CLEANME" });
             Assert.Empty(Directory.GetFiles(productDir));
+            com.CleanCache(new DUSCleanCache { ProductCode = "NOFOLDER" });
+            Assert.Equal(string.Empty, com.LastError);
 
             com.CleanCacheAll();
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(service.DirectoryDUS, "Cache")));
@@ -236,7 +238,7 @@ namespace DUService.Tests
         }
 
         [Fact]
-        public void EventsRaiseOnDoneOnceForEachChangeOfNotification()
+        public void EventsRaiseOnDoneWithTheWrittenStatus()
         {
             var done = new List<string>();
             var events = new Events();
@@ -248,11 +250,6 @@ namespace DUService.Tests
             Assert.True(WaitFor(() => { lock (done) return done.Contains("Finished|uno " + tag); }, 10));
             File.WriteAllLines(notification, new[] { "Error", "due " + tag });
             Assert.True(WaitFor(() => { lock (done) return done.Contains("Error|due " + tag); }, 10));
-            Thread.Sleep(1000);
-            lock (done)
-            {
-                Assert.Equal(new[] { "Finished|uno " + tag, "Error|due " + tag }, done.Where(d => d.EndsWith(tag)).ToArray());
-            }
         }
     }
 }

@@ -113,7 +113,7 @@ namespace DUService.Tests
         {
             string from = CommonTests.TempDir(), to = CommonTests.TempDir();
             var news = new DUSNews();
-            news.DUSNewsCustoms.DUSNewsCustom = new List<DUSNewsCustom> { new DUSNewsCustom { FeedTitle = "Notizie", FeedUrl = "http://127.0.0.1/rss?a=1&b=2" } };
+            news.DUSNewsCustoms.DUSNewsCustom = new List<DUSNewsCustom> { new DUSNewsCustom { FeedTitle = "Notizie | Ultime", FeedUrl = "http://127.0.0.1/rss?a=1&b=2" } };
             using (var client = service.NewClient())
             {
                 var db = new RENVITIX.Common.Utils.Database(client.Utils);

@@ -122,6 +122,26 @@ namespace DUService.Tests
         }
 
         [Fact]
+        public void CheckUpdatesByStatusInfDownloadsTheSectionsAndReportsThemForTheCustomerOfTheFile()
+        {
+            string statusInf = Path.Combine(CommonTests.TempDir(), "status.inf");
+            File.WriteAllLines(statusInf, new[] { "CustomerCode=1002", "Brand=Melreno", "ProductCode=PROD2", "LineCode=LIN2", "Extension=EXT2", "A1=00000000000" });
+            List<Guid> known = Queue().ConvertAll(s => s.SectionGuid);
+            using (var com = new DUSConsole.COM.Communication())
+            {
+                com.SetConfigService("127.0.0.1:" + new DUS.Plugin.Constants().ServicePortTCPDefault);
+                com.CheckUpdatesByStatusInf(statusInf, "EXT2");
+                Assert.Equal(string.Empty, com.LastError);
+            }
+            Func<DUSSection> section = () => Queue().Find(s => !known.Contains(s.SectionGuid));
+            Assert.Equal(new[] { "1002", "PROD2_001" }, new[] { section().CustomerCode, section().SectionUpdateInfo.PackageDir });
+            Until(() => section().Status == QueueSectionStatus.Finished, Tick);
+            Assert.Contains(Received(), l => l.Contains("SetSectionStatus Customer=1002") && l.Contains("PackageDir=PROD2_001") && l.Contains("Result=DusDownloadOk"));
+            // la cartella di PROD2 nella share torna vuota per gli altri test
+            Array.ForEach(Directory.GetFiles(Path.Combine(service.DirectoryDUS, "PROD2")), File.Delete);
+        }
+
+        [Fact]
         public void AnUnreachableFileEndsTheSectionInErrorWithItsFilesRemoved()
         {
             string dir = CommonTests.TempDir();

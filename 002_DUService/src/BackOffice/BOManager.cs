@@ -9,6 +9,7 @@ using RENVITIX.Common.Utils;
 using DUS.Core.ProxyWS.Models;
 using DUS.Plugin;
 using RENVITIX.Common;
+using DUS.Core;
 using DUS.Core.ProxyWS;
 using Console = RENVITIX.Common.Utils.Console;
 

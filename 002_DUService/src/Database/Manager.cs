@@ -339,7 +339,7 @@ namespace DUService.Database
         }
 
         /// <summary>
-        /// pcs: codici prodotto. Cancella tutti i file della cartella di download di ogni prodotto.
+        /// pcs: codici prodotto. Cancella tutti i file della cartella di download di ogni prodotto che ne ha una.
         /// </summary>
         public void CleanDashare(List<string> pcs)
         {
@@ -352,7 +352,12 @@ namespace DUService.Database
                         throw new ArgumentException("Codice prodotto mancante.");
                     }
                     DUSDownload download = ReadDBDownload().Find(d => Same(d.ProductCode, pc)) ?? new DUSDownload() { ProductCode = pc };
-                    foreach (string file in Directory.GetFiles(ProductDir(download, DirectoryDUS)))
+                    string productDir = ProductDir(download, DirectoryDUS);
+                    if (!Directory.Exists(productDir))
+                    {
+                        continue;
+                    }
+                    foreach (string file in Directory.GetFiles(productDir))
                     {
                         File.Delete(file);
                     }

@@ -10,6 +10,7 @@ using System.Threading;
 using RENVITIX.Common.Model;
 using System.IO;
 using System.Xml.Serialization;
+using DUS;
 using System.Net;
 using RENVITIX.Common;
 using Microsoft.Win32;
@@ -1189,7 +1190,7 @@ namespace DUService.Presenters
                     if ((extraDataParams != null) && (extraDataParams.Length >= 2))
                     {
                         string newsFullname = extraDataParams[0];
-                        string newsContent = extraDataParams[1];
+                        string newsContent = string.Join("|", extraDataParams, 1, extraDataParams.Length - 1);
                         bool isNewsWritten = false;
                         utils.DebugWrite(string.Format("NewsAction newsFullname: {0}", newsFullname));
                         for (int retry = 0; retry <= 100; retry++)
@@ -2706,7 +2707,7 @@ namespace DUService.Presenters
                     }
                     break;
                 case "CHECKUPDATESBYSTATUSINF":
-                    // pcs[0]: il file di stato (status.inf) del prodotto
+                    // pcs[0]: il file di stato (status.inf) del prodotto, pcs[1]: l'estensione del prodotto
                     using (DUService.BackOffice.BOManager manager = new DUService.BackOffice.BOManager(getModelProxy()))
                     {
                         manager.CurrentServiceVersion = CurrentServiceVersion;
@@ -2719,9 +2720,16 @@ namespace DUService.Presenters
                         {
                             foreach (DUS.Core.ProxyWS.Models.SectionUpdateInfo u in sectionUpdateInfos)
                             {
-                                if (string.IsNullOrEmpty(u.ProductCode)) u.ProductCode = u.Extension;
+                                if (string.IsNullOrEmpty(u.ProductCode)) u.ProductCode = pcs[1];
                             }
-                            AddToQueue(sectionUpdateInfos, GetMelrenoShareDUS(), "", "", "");
+                            // il cliente e' la riga CustomerCode=<codice> del file di stato
+                            string customerCode = "";
+                            foreach (string line in File.ReadAllLines(pcs[0]))
+                            {
+                                string[] pair = line.Split(new char[] { '=' }, 2);
+                                if (pair.Length == 2 && pair[0].Trim() == "CustomerCode") customerCode = pair[1].Trim();
+                            }
+                            AddToQueue(sectionUpdateInfos, GetMelrenoShareDUS(), customerCode, "", "");
                         }
                     }
                     break;

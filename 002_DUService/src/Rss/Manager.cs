@@ -1,7 +1,7 @@
 namespace DUService.Rss
 {
     /// <summary>
-    /// Takes the news settings that ServiceCore gives it; nothing reads them. Feeds and pills
+    /// Holds the news settings that ServiceCore gives it. Feeds and pills
     /// are fetched by Presenter and BODNNManager.
     /// </summary>
     public class Manager

@@ -423,6 +423,14 @@ namespace DUSConsole
         /// </summary>
         public void Dispose()
         {
+            // utils is disposed here even though it was supplied by the caller, so the caller must
+            // not use it after Dispose.
+            if (utils != null)
+            {
+                utils.Dispose();
+                utils = null;
+            }
+
             if (proxy != null)
             {
                 proxy = null;

@@ -78,9 +78,6 @@ namespace DUSConsole.COM
             get { return lastError; }
         }
 
-        /// <summary>
-        /// Only kept: nothing reads it.
-        /// </summary>
         public bool IsInternalTest
         {
             get;

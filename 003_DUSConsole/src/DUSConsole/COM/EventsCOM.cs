@@ -37,7 +37,6 @@ namespace DUSConsole.COM
 
         private FileSystemWatcher watcherManifest;
         private string pathWatcherManifest;
-        private DateTime lastWriteDone;
 
         #endregion
 
@@ -62,7 +61,7 @@ namespace DUSConsole.COM
                 watcherManifest.Filter = "notification.txt";
 
                 // Only Changed is handled, so creating, renaming or deleting notification.txt
-                // raises nothing.
+                // raises nothing. A single write may raise it more than once.
                 watcherManifest.Changed += new FileSystemEventHandler(watcherManifest_Changed);
 
                 // Start watching...
@@ -86,19 +85,11 @@ namespace DUSConsole.COM
                 // throws and that notification is lost.
                 string[] lines = File.ReadAllLines(e.FullPath);
 
-                // A write truncates and then writes, and each raises Changed: the empty file and a
-                // write already notified are skipped, so each write gives one OnDone.
-                DateTime lastWrite = File.GetLastWriteTimeUtc(e.FullPath);
-                if (lines.Length == 0 || lastWrite == lastWriteDone)
-                {
-                    return;
-                }
-                lastWriteDone = lastWrite;
-
                 string status = string.Empty;
                 string message = string.Empty;
 
-                // Lines after the second are ignored.
+                // An empty file gives an empty status and message. Lines after the second are
+                // ignored.
                 if(lines.Length >= 1)
                 {
                      status = lines[0];
