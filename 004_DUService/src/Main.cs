@@ -68,18 +68,19 @@ namespace DUService {
             try {
                 // Diagnostics only. Any failure reading the identity is logged and does not stop
                 // the service.
-                var identity = WindowsIdentity.GetCurrent();
-                var principal = new WindowsPrincipal(identity);
+                using (var identity = WindowsIdentity.GetCurrent()) {
+                    var principal = new WindowsPrincipal(identity);
 
-                DebugWrite(string.Format("IsAdmin: {0}", principal.IsInRole(WindowsBuiltInRole.Administrator)));
-                DebugWrite(string.Format("Identity Name: {0}", identity.Name));
-                DebugWrite(string.Format("Identity Token: {0}", identity.Token));
-                DebugWrite(string.Format("Identity User: {0}", identity.User));
-                DebugWrite(string.Format("Identity Owner AccountDomainSid: {0}", identity.Owner.AccountDomainSid));
-                DebugWrite(string.Format("Identity IsAnonymous: {0}", identity.IsAnonymous));
-                DebugWrite(string.Format("Identity IsAuthenticated: {0}", identity.IsAuthenticated));
-                DebugWrite(string.Format("Identity IsGuest: {0}", identity.IsGuest));
-                DebugWrite(string.Format("Identity IsSystem: {0}", identity.IsSystem));
+                    DebugWrite(string.Format("IsAdmin: {0}", principal.IsInRole(WindowsBuiltInRole.Administrator)));
+                    DebugWrite(string.Format("Identity Name: {0}", identity.Name));
+                    DebugWrite(string.Format("Identity Token: {0}", identity.Token));
+                    DebugWrite(string.Format("Identity User: {0}", identity.User));
+                    DebugWrite(string.Format("Identity Owner AccountDomainSid: {0}", identity.Owner.AccountDomainSid));
+                    DebugWrite(string.Format("Identity IsAnonymous: {0}", identity.IsAnonymous));
+                    DebugWrite(string.Format("Identity IsAuthenticated: {0}", identity.IsAuthenticated));
+                    DebugWrite(string.Format("Identity IsGuest: {0}", identity.IsGuest));
+                    DebugWrite(string.Format("Identity IsSystem: {0}", identity.IsSystem));
+                }
             }
             catch (Exception ex) { DebugWrite("DUService - WindowsIdentity Exception: " + ex.Message); }
 
@@ -106,9 +107,19 @@ namespace DUService {
             
             DebugWrite("DUService - DUService.Core ServiceCore Initialize");
             // Until this runs, serviceCore is null. A stop that arrives inside the first second
-            // finds nothing to terminate.
-            serviceCore = new ServiceCore();
-            serviceCore.Initialize();
+            // finds nothing to terminate; one that arrives during Initialize waits for it.
+            lock (timerCheckStartService) {
+                try {
+                    serviceCore = new ServiceCore();
+                    serviceCore.Initialize();
+                }
+                catch (Exception ex) {
+                    // The engine did not start: logged, and the service stops instead of running without it.
+                    DebugWrite("DUService - ServiceCore Initialize Exception: " + ex.ToString());
+                    WriteLogStart("------ DUService - ServiceCore Initialize Exception: " + ex.Message);
+                    Stop();
+                }
+            }
             
             DebugWrite("DUService - timerCheckStartedService_Elapsed.");
         }
@@ -169,16 +180,19 @@ namespace DUService {
 
             WriteLogStart("------ DUService - OnStop...");
 
+            timerCheckStartService.Enabled = false;
             Thread.Sleep(1000);
 
-            // Null when the stop arrives before the timer has fired.
-            if (serviceCore != null) {
-                DebugWrite("DUService - DUService.Core Terminate.");
+            lock (timerCheckStartService) {
+                // Null when the stop arrives before the timer has fired.
+                if (serviceCore != null) {
+                    DebugWrite("DUService - DUService.Core Terminate.");
 
-                serviceCore.Terminate();
-                serviceCore.Dispose();
-                // Cleared so a later stop skips a second Terminate and Dispose.
-                serviceCore = null;
+                    serviceCore.Terminate();
+                    serviceCore.Dispose();
+                    // Cleared so a later stop skips a second Terminate and Dispose.
+                    serviceCore = null;
+                }
             }
 
             DebugWrite("DUService - OnStop.");
@@ -213,12 +227,16 @@ namespace DUService {
                 // One file per day. The date in the name is what DeleteLog parses to age files
                 // out.
                 StringBuilder fileLog = new StringBuilder(Path.Combine(dirLogFullName.ToString(), string.Format("{1}_{0}.LOG", DateTime.Now.ToString("yyyy-MM-dd"), prefixLog)));
+                bufferLog = DateTime.Now.ToString("HH.mm.ss.fff") + ";" + bufferLog;
                 for (int i = 0; i < 100; i++) {
-                    bufferLog = DateTime.Now.ToString("HH.mm.ss.fff") + ";" + bufferLog;
-                    using (StreamWriter sw = new StreamWriter(fileLog.ToString(), true)) {
-                        sw.WriteLine(bufferLog);
-                        break;
+                    // File already open by another thread: the line is retried.
+                    try {
+                        using (StreamWriter sw = new StreamWriter(fileLog.ToString(), true)) {
+                            sw.WriteLine(bufferLog);
+                            break;
+                        }
                     }
+                    catch (IOException) { Thread.Sleep(10); }
                 }
             }
             catch { }
