@@ -111,7 +111,7 @@ namespace DUService.Tests
         [Fact]
         public void NewsActionWritesTheConsoleNewsFile()
         {
-            string from = CommonTests.TempDir(), to = CommonTests.TempDir();
+            string from = CommonTests.TempDir(), to = Directory.CreateDirectory(Path.Combine(service.DirectoryDUS, "NEWSACTION")).FullName;
             var news = new DUSNews();
             news.DUSNewsCustoms.DUSNewsCustom = new List<DUSNewsCustom> { new DUSNewsCustom { FeedTitle = "Notizie | Ultime", FeedUrl = "http://127.0.0.1/rss?a=1&b=2" } };
             using (var client = service.NewClient())
@@ -124,9 +124,21 @@ namespace DUService.Tests
         }
 
         [Fact]
+        public void NewsActionWritesNothingOutsideTheShare()
+        {
+            string from = CommonTests.TempDir(), to = CommonTests.TempDir();
+            File.WriteAllText(Path.Combine(from, "news.xml"), "<DUSNews />");
+            using (var client = service.NewClient())
+            {
+                Assert.Equal(-1, client.Presenter.News_Action(Path.Combine(to, "news.xml"), Path.Combine(from, "news.xml")).Status);
+            }
+            Assert.False(File.Exists(Path.Combine(to, "news.xml")));
+        }
+
+        [Fact]
         public void FileActionDeletesTheFilesOfTheMask()
         {
-            string dir = CommonTests.TempDir();
+            string dir = Directory.CreateDirectory(Path.Combine(service.DirectoryDUS, "FILEACTION")).FullName;
             foreach (string name in new[] { "a.tmp", "b.tmp", "c.txt" })
             {
                 File.WriteAllText(Path.Combine(dir, name), name);
@@ -136,6 +148,18 @@ namespace DUService.Tests
                 Assert.Equal(1, client.Presenter.File_Action(new StringBuilder("DELETE|" + Path.Combine(dir, "*.tmp"))).Status);
             }
             Assert.Equal(new[] { Path.Combine(dir, "c.txt") }, Directory.GetFiles(dir));
+        }
+
+        [Fact]
+        public void FileActionDeletesNothingOutsideTheShare()
+        {
+            string dir = CommonTests.TempDir();
+            File.WriteAllText(Path.Combine(dir, "a.tmp"), "a.tmp");
+            using (var client = service.NewClient())
+            {
+                Assert.Equal(-1, client.Presenter.File_Action(new StringBuilder("DELETE|" + Path.Combine(dir, "*.tmp"))).Status);
+            }
+            Assert.True(File.Exists(Path.Combine(dir, "a.tmp")));
         }
 
         [Fact]

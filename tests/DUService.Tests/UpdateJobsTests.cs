@@ -258,6 +258,24 @@ namespace DUService.Tests
             Assert.Contains(Received(), l => l.Contains("Customer=1001") && l.Contains("PackageDir=PROD1_000") && l.Contains("Result=STATUS_REVOKED"));
         }
 
+        [Fact]
+        public void RevocationLeavesTheLockOfAClientOnTheProduct()
+        {
+            // un client tiene il lock di PROD1 mentre il servizio controlla le revoche
+            string dir = CommonTests.TempDir();
+            File.WriteAllText(Path.Combine(dir, "prod1_000.txt"), "000");
+            using (var client = service.NewClient())
+            {
+                Check(client, Prod1V1(dir, "00100000000"), false);
+                Assert.Equal(0, client.Presenter.LockUnlock(new StringBuilder("LOCK|Melreno|PROD1|LIN1|EXT1|60|")).Status);
+                Finish(dir);
+                ServiceTimer.Call(service.Core, "CheckRevocation", new object[] { null });
+                Assert.True(File.Exists(Path.Combine(dir, "prod1_000.txt")));
+                Assert.Equal(-1, client.Presenter.LockUnlock(new StringBuilder("LOCK|Melreno|PROD1|LIN1|EXT1|60|")).Status);
+                Assert.Equal(0, client.Presenter.LockUnlock(new StringBuilder("UNLOCK|Melreno|PROD1|LIN1|EXT1|60|")).Status);
+            }
+        }
+
         #endregion
 
         #region Regole

@@ -819,6 +819,14 @@ namespace DUService.Presenters
                 case RequestTypePlus.SetProxy:
 
                     extraDataParams = extraData.ToString().Split(new Char[] { ';' });
+                    int proxyPort;
+                    if ((extraDataParams.Length < 7) || !int.TryParse(extraDataParams[3], out proxyPort))
+                    {
+                        message.Append("STOP|");
+                        message.Append("La struttura della richiesta e' errata.");
+                        result = currentSocketSend(socketData, ToSend(message));
+                        break;
+                    }
                     ProxySetup modelServiceProxy = new ProxySetup();
                     if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.None.ToString()) { modelServiceProxy.ProxySet = ProxySetType.None; }
                     if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.DefaultSystem.ToString()) { modelServiceProxy.ProxySet = ProxySetType.DefaultSystem; }
@@ -1187,7 +1195,7 @@ namespace DUService.Presenters
                     break;
                 case RequestTypePlus.DUSCustomerActionNews:
                     extraDataParams = extraData.ToString().Split(new Char[] { '|' });
-                    if ((extraDataParams != null) && (extraDataParams.Length >= 2))
+                    if ((extraDataParams != null) && (extraDataParams.Length >= 2) && IsInsideShare(extraDataParams[0]))
                     {
                         string newsFullname = extraDataParams[0];
                         string newsContent = string.Join("|", extraDataParams, 1, extraDataParams.Length - 1);
@@ -1220,6 +1228,12 @@ namespace DUService.Presenters
                             message.Append("La struttura della richiesta e' errata.");
                             result = currentSocketSend(socketData, ToSend(message));
                         }
+                    }
+                    else
+                    {
+                        message.Append("STOP|");
+                        message.Append("La struttura della richiesta e' errata.");
+                        result = currentSocketSend(socketData, ToSend(message));
                     }
                     break;
                 case RequestTypePlus.DUSCustomerActionProductLock:
@@ -1274,7 +1288,7 @@ namespace DUService.Presenters
                     break;
                 case RequestTypePlus.FileAction:
                     extraDataParams = extraData.ToString().Split(new Char[] { '|' });
-                    if ((extraDataParams != null) && (extraDataParams.Length >= 2))
+                    if ((extraDataParams != null) && (extraDataParams.Length >= 2) && IsInsideShare(extraDataParams[1]))
                     {
                         action = extraDataParams[0];
                         try
@@ -2201,10 +2215,10 @@ namespace DUService.Presenters
                                                     utils.DebugWrite(string.Format("Scrittura revoche Exception2: {0} ", ex.Message));
                                                     PerformLockUnlock("UNLOCK", productForUnlockFile, registrySharePathFullResult);
                                                 }
+                                                //UNLOCK
+                                                utils.DebugWrite(string.Format("UNLOCK REVOCA"));
+                                                PerformLockUnlock("UNLOCK", productForUnlockFile, registrySharePathFullResult);
                                             }
-                                            //UNLOCK
-                                            utils.DebugWrite(string.Format("UNLOCK REVOCA"));
-                                            PerformLockUnlock("UNLOCK", productForUnlockFile, registrySharePathFullResult);
                                         }
                                     }
                                 }
@@ -3042,6 +3056,7 @@ namespace DUService.Presenters
                     }
                     break;
                 case "KEEPALIVE":
+                case "SETKEEPALIVE":
                     setKeepAliveProductLocked(_DUSProduct);
                     ret = "OK";
                     break;
@@ -3050,7 +3065,7 @@ namespace DUService.Presenters
             utils.DebugWrite(string.Format("productsLocked.Count: {0}", productsLocked.Count));
             foreach (DUSLockProduct p in productsLocked)
             {
-                utils.DebugWrite(string.Format("LOCK PRODUCT: {0}|{1}|{2}|{3}|{4}|{5} ", _DUSProduct.Brand, _DUSProduct.ProductCode, _DUSProduct.LineCode, _DUSProduct.Extension, _DUSProduct.LastKeepAlive, _DUSProduct.KeepAliveIntervalSeconds));
+                utils.DebugWrite(string.Format("LOCK PRODUCT: {0}|{1}|{2}|{3}|{4}|{5} ", p.Brand, p.ProductCode, p.LineCode, p.Extension, p.LastKeepAlive, p.KeepAliveIntervalSeconds));
             }
             try
             {
@@ -3074,11 +3089,11 @@ namespace DUService.Presenters
         internal void LoadLockedProducts()
         {
             System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(typeof(List<DUSLockProduct>));
-            FileStream sr = new FileStream(utils.LockFullName.ToString(), FileMode.Open);
-            productsLocked = (List<DUSLockProduct>)xmlSerializer.Deserialize(sr);
+            using (FileStream sr = new FileStream(utils.LockFullName.ToString(), FileMode.Open))
+            {
+                productsLocked = (List<DUSLockProduct>)xmlSerializer.Deserialize(sr);
+            }
             utils.DebugWrite(string.Format("productsLocked loaded: {0}", productsLocked.Count));
-            sr.Close();
-            sr.Dispose();
             xmlSerializer = null;
             if (productsLocked.Count > 0)
             {
@@ -3655,6 +3670,32 @@ namespace DUService.Presenters
 
             utils.DebugWrite(string.Format("DUService.Presenters.Presenter.GetMelrenoShare: message -> {0}", result.ToString()));
             return result;
+        }
+
+        /// <summary>
+        /// Vero se la cartella del percorso chiesto da un client e' la share o sta sotto di essa, come la vedono
+        /// i client: SharePath sulla macchina del servizio, SharePathFull (il risultato) dalle altre.
+        /// </summary>
+        private bool IsInsideShare(string path)
+        {
+            string registryShareName, registrySharePath, registrySharePathFull, registrySharePathFullResult;
+            GetMelrenoShare(out registryShareName, out registrySharePath, out registrySharePathFull, out registrySharePathFullResult);
+            try
+            {
+                string dirName = Path.GetFullPath(Path.GetDirectoryName(path)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                foreach (string share in new string[] { registrySharePath, registrySharePathFullResult })
+                {
+                    if (!string.IsNullOrEmpty(share) && dirName.StartsWith(Path.GetFullPath(share).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                utils.DebugWrite("IsInsideShare Exception: " + ex.Message);
+            }
+            return false;
         }
 
         private void GetMelrenoShare(out string registryShareName, out string registrySharePath, out string registrySharePathFull, out string registrySharePathFullResult)
