@@ -833,7 +833,7 @@ namespace DUService.Presenters
                     if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.Manual.ToString()) { modelServiceProxy.ProxySet = ProxySetType.Manual; }
                     if (System.Convert.ToString(extraDataParams[1]) == ProxySetType.ForceNone.ToString()) { modelServiceProxy.ProxySet = ProxySetType.ForceNone; }
                     modelServiceProxy.ProxyAddress = System.Convert.ToString(extraDataParams[2]);
-                    modelServiceProxy.ProxyPort = System.Convert.ToInt32(extraDataParams[3]);
+                    modelServiceProxy.ProxyPort = proxyPort;
                     modelServiceProxy.ProxyDomain = System.Convert.ToString(extraDataParams[4]);
                     modelServiceProxy.ProxyUser = System.Convert.ToString(extraDataParams[5]);
                     modelServiceProxy.ProxyPassword = System.Convert.ToString(extraDataParams[6]);
