@@ -141,6 +141,23 @@ namespace DUService.Tests
             Assert.Equal(fetched, SelfDownload(new Version(installedVersion), product).Length == 2);
         }
 
+        [Fact]
+        public void ALaterListedFileThatTheSiteDoesNotServeLeavesNoPartialUpdateInTheShare()
+        {
+            // Urls.txt elenca prima wyserverDUService.zip e poi lo zip della versione: qui il sito non ha il secondo
+            string zip = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "AutoUpdate", "DUS", "1.1.0", "ServiceUpd", "updateserviceoffline.all.to.1.1.0.zip");
+            File.Move(zip, zip + ".off");
+            try
+            {
+                var product = new DUSProduct { Brand = "Melreno", CustomerCode = "1001", NumProduct = "NP1", ProductCode = "PROD1", LineCode = "LIN1", Extension = "EXT1" };
+                Assert.Empty(SelfDownload(new Version(1, 0, 0, 0), product));
+            }
+            finally
+            {
+                File.Move(zip + ".off", zip);
+            }
+        }
+
         private static string[] SelfDownload(Version installed, DUSProduct product)
         {
             string share = CommonTests.TempDir();

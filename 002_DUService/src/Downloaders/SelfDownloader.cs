@@ -190,7 +190,16 @@ namespace DUService.Downloaders
                                         {
                                             Directory.CreateDirectory(Path.GetDirectoryName(name));
                                             utils.DebugWriteAutoUpdate(string.Format("Downloading file from {0} to {1}", myUriDirectory, name));
-                                            webClient.DownloadFile(myUriDirectory, name);
+                                            // A file that fails to download (e.g. a server error) takes the cleanup branch below.
+                                            try
+                                            {
+                                                webClient.DownloadFile(myUriDirectory, name);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                utils.DebugWriteAutoUpdate(string.Format("Downloading File Exception: {0}", ex.Message));
+                                                File.Delete(name);
+                                            }
                                             if (File.Exists(name))
                                             {
                                                 downloaded = true;
