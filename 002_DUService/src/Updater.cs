@@ -102,9 +102,9 @@ namespace DUService
 
                     checkUpdateResult = this.CheckUpdateAvailableOffline();
 
-                    // Codes here are the updater's exit code from the check, or 0 when no newer
-                    // package was found. Any other exit code matches no case and leaves
-                    // completeCode at 0.
+                    // Codes here are the updater's exit code from the check (1 also when it is
+                    // still running after ten minutes), or 0 when no newer package was found. Any
+                    // other exit code matches no case and leaves completeCode at 0.
                     switch (checkUpdateResult)
                     {
                         case 0:
@@ -117,19 +117,23 @@ namespace DUService
                             completeCode = 1; //nessun update.
                             this.utils.DebugWriteAutoUpdate("Autoupdate Offline -> Verifica terminata con errori.");
                             this.utils.DebugWriteAutoUpdate("Autoupdate Offline -> --- Start log Check Update ---");
-                            // Throws FileNotFoundException if the updater exited with 1 without
-                            // writing its output file.
-                            this.utils.DebugWriteAutoUpdate(File.ReadAllText(LogCheckUpdate));
+                            // The updater may exit with 1 (or still be running) without writing its
+                            // output file; its content is logged only when it is there.
+                            if (File.Exists(LogCheckUpdate))
+                                this.utils.DebugWriteAutoUpdate(File.ReadAllText(LogCheckUpdate));
                             this.utils.DebugWriteAutoUpdate("Autoupdate Offline -> --- End log Check Update---");
                             this.utils.DebugWriteAutoUpdate("Autoupdate Offline -> Verifica terminata con errori.");
-                            this.utils.DebugWriteAutoUpdate(File.ReadAllText(LogCheckUpdate));
+                            if (File.Exists(LogCheckUpdate))
+                                this.utils.DebugWriteAutoUpdate(File.ReadAllText(LogCheckUpdate));
 
                             this.utils.DebugWrite("Autoupdate Offline -> Verifica terminata con errori.");
                             this.utils.DebugWrite("Autoupdate Offline -> --- Start log Check Update ---");
-                            this.utils.DebugWrite(File.ReadAllText(LogCheckUpdate));
+                            if (File.Exists(LogCheckUpdate))
+                                this.utils.DebugWrite(File.ReadAllText(LogCheckUpdate));
                             this.utils.DebugWrite("Autoupdate Offline -> --- End log Check Update---");
                             this.utils.DebugWrite("Autoupdate Offline -> Verifica terminata con errori.");
-                            this.utils.DebugWrite(File.ReadAllText(LogCheckUpdate));
+                            if (File.Exists(LogCheckUpdate))
+                                this.utils.DebugWrite(File.ReadAllText(LogCheckUpdate));
                             break;
 
                         case 2:
@@ -181,9 +185,10 @@ namespace DUService
             }
 
             // Deleting the update log here means the result of an update is reported only once.
-            // When an update was just launched, this runs while the updater may still be writing
-            // the same file.
-            File.Delete(LogUpdate);
+            // When an update was just launched (completeCode 2), the log is left to the updater
+            // and read on a later Start.
+            if (completeCode != 2)
+                File.Delete(LogUpdate);
 
             return completeCode;
         }
@@ -191,7 +196,7 @@ namespace DUService
         //********************************************
         public bool FindAndKillProcess(string name)
         {
-            // Returns true when no process had the name too, and also when an exception stops the
+            // Returns true when no process had the name too; false when an exception stops the
             // loop early.
             bool result = true;
 
@@ -215,6 +220,7 @@ namespace DUService
             }
             catch
             {
+                result = false;
             }
 
             return result;
@@ -304,14 +310,16 @@ namespace DUService
                 utils.DebugWriteAutoUpdate(pInfo.WorkingDirectory);
                 utils.DebugWriteAutoUpdate(pInfo.FileName);
                 utils.DebugWriteAutoUpdate(this.hideProxyPassword(pInfo.Arguments));
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(pInfo);
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(pInfo))
+                {
+                    // Waits at most 600000 ms, 10 minutes. An updater still running then has no
+                    // ExitCode yet, so the check counts as ended with errors (1).
+                    if (!p.WaitForExit(600000)) //aspetto al massimo 10 minuti
+                        return 1;
+                    utils.DebugWriteAutoUpdate("ExitCode: " + p.ExitCode);
 
-                // Waits at most 600000 ms, 10 minutes. If the updater is still running, reading
-                // ExitCode throws InvalidOperationException.
-                p.WaitForExit(600000); //aspetto al massimo 10 minuti
-                utils.DebugWriteAutoUpdate("ExitCode: " + p.ExitCode);
-
-                return p.ExitCode;
+                    return p.ExitCode;
+                }
             }
             else
             {
@@ -331,7 +339,9 @@ namespace DUService
             utils.DebugWriteAutoUpdate(pInfo.WorkingDirectory);
             utils.DebugWriteAutoUpdate(pInfo.FileName);
             utils.DebugWriteAutoUpdate(this.hideProxyPassword(pInfo.Arguments));
-            System.Diagnostics.Process.Start(pInfo);
+            using (System.Diagnostics.Process.Start(pInfo))
+            {
+            }
         }
 
         //********************************************
