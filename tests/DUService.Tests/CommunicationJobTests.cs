@@ -238,6 +238,17 @@ namespace DUService.Tests
         }
 
         [Fact]
+        public void ASecondDisposeOfTheLockDoesNothing()
+        {
+            var communicationLock = new CommunicationLock { LockProduct = new DUSLockProduct { Brand = "Melreno", ProductCode = "LOCKD", LineCode = "L", Extension = "E" } };
+            using (communicationLock)
+            {
+                Assert.Equal(0, communicationLock.Lock());
+                communicationLock.Dispose();
+            }
+        }
+
+        [Fact]
         public void EventsRaiseOnDoneWithTheWrittenStatus()
         {
             var done = new List<string>();

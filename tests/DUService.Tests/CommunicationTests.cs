@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using DUSConsole.COM;
 using RENVITIX.Common.Model;
@@ -60,6 +62,17 @@ namespace DUService.Tests
                 Assert.Equal("Working|C0001|1|Melreno|P01|L1|EXT|S1|20260102|a.zip", string.Join("|", infos[0].Status, infos[0].CustomerCode, infos[0].NumProduct, infos[0].Brand, infos[0].ProductCode, infos[0].LineCode, infos[0].Extension, infos[0].SectionName, infos[0].ReleaseDate, infos[0].LocalFileNameJob));
                 Assert.False(com.GetQueueInfo(product, false, false, false, null).List[0].Downloaded);
             }
+        }
+
+        [Fact]
+        public void EachComClassHasItsOwnProgId()
+        {
+            List<string> progIds = typeof(Communication).Assembly.GetTypes()
+                .SelectMany(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>())
+                .Select(a => a.Value).ToList();
+            Assert.Contains("DUSConsole.DUSCheckNames", progIds);
+            Assert.Contains("DUSConsole.DUSScheduler", progIds);
+            Assert.Empty(progIds.GroupBy(p => p).Where(g => g.Count() > 1).Select(g => g.Key));
         }
 
         [Fact]

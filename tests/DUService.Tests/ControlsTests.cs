@@ -349,6 +349,55 @@ namespace DUService.Tests
             }
         }
 
+        [Fact]
+        public void CardsCloseUpWhenOneGoesAndTheGoneOneIsReleased()
+        {
+            var a = Card("PROD1_001");
+            var b = Card("PROD1_002");
+            var c = Card("PROD2_001");
+            var d = Card("PRODERR_001");
+            var uc = new ucDownloads1();
+            using (Host(uc))
+            {
+                uc.Show(new List<DUSSection> { a, b, c }, null);
+                ucListMin gone = Find<ucListMin>(uc, CardName(a));
+                int height = gone.Height;
+                Panel panel = Find<Panel>(uc, "panel1");
+
+                // a se ne va: b e c salgono di una riga, il pannello ne perde una, la scheda di a è rilasciata
+                uc.Show(new List<DUSSection> { b, c }, null);
+                Assert.True(gone.IsDisposed);
+                Assert.Equal(new[] { 0, height }, new[] { b, c }.Select(s => Find<ucListMin>(uc, CardName(s)).Top));
+                Assert.Equal(3 * height, panel.Height);
+
+                // d va sotto c, non sopra
+                uc.Show(new List<DUSSection> { b, c, d }, null);
+                Assert.Equal(new[] { 0, height, 2 * height }, new[] { b, c, d }.Select(s => Find<ucListMin>(uc, CardName(s)).Top));
+            }
+        }
+
+        [Fact]
+        public void BroadcastWithOnlyLocalhostSelectsItAgainWhenViewIpIsTicked()
+        {
+            var uc = new ucBroadcast { ServiceNameShort = "DUS", CurrentServer = "127.0.0.1" };
+            using (Host(uc))
+            {
+                uc.Display();
+                Find<CheckBox>(uc, "checkBoxViewIP").Checked = true;
+                Assert.Equal("127.0.0.1", Find<DataGridView>(uc, "dgSocket").CurrentRow.Cells["Address"].Value);
+            }
+        }
+
+        private static DUSSection Card(string packageDir)
+        {
+            return new DUSSection { SectionGuid = Guid.NewGuid(), Status = QueueSectionStatus.Queued, SectionUpdateInfo = new QueueSectionUpdateInfo { PackageDir = packageDir, Updates = new QueueUpdateInfo[0] } };
+        }
+
+        private static string CardName(DUSSection section)
+        {
+            return "ucList_" + section.SectionGuid + "_" + section.SectionUpdateInfo.PackageDir;
+        }
+
         private static string[] Icons(ucDownloads1 uc, List<DUSSection> sections)
         {
             return sections.Select(s => (string)Find<PictureBox>(Find<ucListMin>(uc, "ucList_" + s.SectionGuid + "_" + s.SectionUpdateInfo.PackageDir), "pictureBox1").Image?.Tag).ToArray();

@@ -266,12 +266,13 @@ namespace DUSConsole
                 utils.DebugWrite(startInfo.FileName, true, true);
                 utils.DebugWrite(this.hideProxyPassword(startInfo.Arguments), true, true);
 
-                Process p = Process.Start(startInfo);
-
-                // Waits at most 600000 ms, that is 10 minutes. If the tool is still running then,
-                // reading ExitCode throws and the catch returns -1.
-                p.WaitForExit(600000);
-                return p.ExitCode;
+                using (Process p = Process.Start(startInfo))
+                {
+                    // Waits at most 600000 ms, that is 10 minutes. If the tool is still running then,
+                    // reading ExitCode throws and the catch returns -1.
+                    p.WaitForExit(600000);
+                    return p.ExitCode;
+                }
             }
             catch (Exception e)
             {
@@ -290,9 +291,11 @@ namespace DUSConsole
                 File.Delete(LogUpdate);
                 ProcessStartInfo startInfo = this.GetUpdater();
                 startInfo.Arguments = this.addProxyArguments(string.Format("/fromservice -logfile=\"{0}\" -cdata=\"{1}\"", LogUpdate, WYC));
-                // The process is started and not awaited. Its result appears only in LogUpdate,
-                // which CheckUpdateResult reads on a later run.
-                Process.Start(startInfo);
+                // The process is started and not awaited, and its handle is released at once. Its
+                // result appears only in LogUpdate, which CheckUpdateResult reads on a later run.
+                using (Process.Start(startInfo))
+                {
+                }
 
                 utils.DebugWrite(startInfo.WorkingDirectory, true, true);
                 utils.DebugWrite(startInfo.FileName, true, true);
@@ -327,10 +330,11 @@ namespace DUSConsole
                     utils.DebugWrite(startInfo.FileName, true, true);
                     utils.DebugWrite(this.hideProxyPassword(startInfo.Arguments), true, true);
 
-                    Process p = Process.Start(startInfo);
-
-                    p.WaitForExit(600000);
-                    return p.ExitCode;
+                    using (Process p = Process.Start(startInfo))
+                    {
+                        p.WaitForExit(600000);
+                        return p.ExitCode;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -354,7 +358,9 @@ namespace DUSConsole
                 utils.DebugWrite(startInfo.WorkingDirectory, true, true);
                 utils.DebugWrite(startInfo.FileName, true, true);
                 utils.DebugWrite(this.hideProxyPassword(startInfo.Arguments), true, true);
-                Process.Start(startInfo);
+                using (Process.Start(startInfo))
+                {
+                }
             }
             catch (Exception e)
             {

@@ -540,7 +540,7 @@ namespace DUSConsole.COM
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("EAA4976A-45C3-4BC5-D224-E474F4C3C831")]
     [ComDefaultInterface(typeof(IDUSCheckName))]
-    [ProgId("DUSConsole.DUSCheckNames")]
+    [ProgId("DUSConsole.DUSCheckName")]
     public class DUSCheckName : IDUSCheckName
     {
         private string name;
@@ -795,7 +795,7 @@ namespace DUSConsole.COM
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("EAA4976A-45C3-4BC5-D232-E474F4C3C831")]
     [ComDefaultInterface(typeof(IDUSSchedulerInfo))]
-    [ProgId("DUSConsole.DUSScheduler")]
+    [ProgId("DUSConsole.DUSSchedulerInfo")]
     public class DUSSchedulerInfo : IDUSSchedulerInfo
     {
         public int TipoInstallazione
@@ -879,6 +879,7 @@ namespace DUSConsole.COM
         private object resultSend;
         private System.Threading.Timer aTimer;
         private bool aTimerEnable;
+        private readonly object aTimerLock = new object();
         #endregion
 
         #region Property
@@ -1056,9 +1057,13 @@ namespace DUSConsole.COM
         /// <returns>Status</returns>
         public int Unlock()
         {
-            // The flag is cleared before the timer is disposed, so a callback that is already
-            // running or queued skips KeepAlive instead of racing the UNLOCK message.
-            aTimerEnable = false;
+            // The flag is cleared under aTimerLock before the timer is disposed, so a callback that
+            // is already running finishes its KeepAlive first and one still queued skips it; neither
+            // races the UNLOCK message.
+            lock (aTimerLock)
+            {
+                aTimerEnable = false;
+            }
             if (aTimer != null)
             {
                 aTimer.Dispose();
@@ -1070,13 +1075,20 @@ namespace DUSConsole.COM
         }
 
         /// <summary>
-        /// Stops the timer before sending UNLOCK, so no keep-alive can follow the unlock. After
-        /// disposeInternal, utils is null, so a second Dispose call would throw on the first
-        /// DebugWrite.
+        /// Stops the timer before sending UNLOCK, waiting for a keep-alive already running, so no
+        /// keep-alive can follow the unlock. After disposeInternal, utils is null, so a second
+        /// Dispose call returns at once.
         /// </summary>
         public void Dispose()
         {
-            aTimerEnable = false;
+            if (utils == null)
+            {
+                return;
+            }
+            lock (aTimerLock)
+            {
+                aTimerEnable = false;
+            }
             if (aTimer != null)
             {
                 aTimer.Dispose();
@@ -1092,14 +1104,18 @@ namespace DUSConsole.COM
         #endregion
 
         /// <summary>
-        /// This runs on a thread-pool thread. The flag is checked so that a tick already queued
-        /// when Unlock or Dispose clears it does not send a keep-alive after the lock is released.
+        /// This runs on a thread-pool thread. The flag is checked under aTimerLock, which Unlock and
+        /// Dispose take to clear it, so a tick already queued then does not send a keep-alive after
+        /// the lock is released, and one already running ends before they go on.
         /// </summary>
         private void OnTimedEvent(object stateInfo)
         {
-            if (aTimerEnable)
+            lock (aTimerLock)
             {
-                KeepAlive();
+                if (aTimerEnable)
+                {
+                    KeepAlive();
+                }
             }
         }
 

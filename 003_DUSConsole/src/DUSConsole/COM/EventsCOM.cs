@@ -111,7 +111,8 @@ namespace DUSConsole.COM
 
         private void FireOnDone(string status, string message)
         {
-            if (OnDone != null) OnDone(status, message);
+            OnDoneEventHandler onDone = OnDone;
+            if (onDone != null) onDone(status, message);
         }
 
         private void InvokeMethod(string methodName, List<object> args)

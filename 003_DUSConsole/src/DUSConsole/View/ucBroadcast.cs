@@ -288,7 +288,7 @@ namespace DUSConsole.View
             // textBoxPort
             // 
             this.textBoxPort.Location = new System.Drawing.Point(372, 19);
-            this.textBoxPort.Maximum = new decimal(new int[] { 65536, 0, 0, 0 });
+            this.textBoxPort.Maximum = new decimal(new int[] { 65535, 0, 0, 0 });
             this.textBoxPort.Name = "textBoxPort";
             this.textBoxPort.Size = new System.Drawing.Size(55, 20);
             this.textBoxPort.TabIndex = 7;
@@ -612,7 +612,7 @@ namespace DUSConsole.View
             {
                 if (SOLROTIAServers.Count > 0)
                 {
-                    SOLROTIAServers.Sort(delegate(SOLROTIAServer p1, SOLROTIAServer p2) { return p1.Name.CompareTo(p2.Name); });
+                    SOLROTIAServers.Sort(delegate(SOLROTIAServer p1, SOLROTIAServer p2) { return string.Compare(p1.Name, p2.Name); });
                 }
             }
 
@@ -691,7 +691,7 @@ namespace DUSConsole.View
                 {
                     // Matches CurrentServer against name or address, ignoring case; the first
                     // matching row is selected and the rest are left alone.
-                    if (row.Cells["Name"].Value.ToString().ToUpper() == this.CurrentServer.ToUpper() || row.Cells["Address"].Value.ToString().ToUpper() == this.CurrentServer.ToUpper())
+                    if (Convert.ToString(row.Cells["Name"].Value).ToUpper() == this.CurrentServer.ToUpper() || Convert.ToString(row.Cells["Address"].Value).ToUpper() == this.CurrentServer.ToUpper())
                     {
                         try
                         {

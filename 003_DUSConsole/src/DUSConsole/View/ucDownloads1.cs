@@ -253,6 +253,7 @@ namespace DUSConsole.View
 
                 vScrollBar1.Minimum = 0;
                 vScrollBar1.Value = vScrollBar1.Maximum;
+                panel1.Top = -vScrollBar1.Value;
             }
         }
 
@@ -266,6 +267,19 @@ namespace DUSConsole.View
             else
             {
                 panel1.Controls.Remove(ctlList);
+                // The rows below move up one place and the panel loses one row, so each row stays
+                // at its index times the row height, where Show adds the next one. A row shown
+                // expanded is collapsed first, so its height is one row.
+                ((ucListMin)ctlList).Minimize();
+                foreach (Control c in panel1.Controls)
+                {
+                    if (c.Top > ctlList.Top)
+                    {
+                        c.Top -= ctlList.Height;
+                    }
+                }
+                panel1.Height -= ctlList.Height;
+                ctlList.Dispose();
             }
         }
 
