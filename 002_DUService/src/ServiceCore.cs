@@ -397,69 +397,71 @@ namespace DUService {
         private void timerCheckDownloads_Elapsed(object sender, ElapsedEventArgs e) {
             this.timerCheckDownloads.Stop();
 
-            if (utils.IsTransmissionBlocked (Console.Block.Transmission, constants.TransmissionBlockFromHour, constants.TransmissionBlockToHour, null, false)) {
-                if (DateTime.Now.Minute == 0 || DateTime.Now.Minute == 30) {
-                    utils.IsTransmissionBlocked(Console.Block.Transmission, constants.TransmissionBlockFromHour, constants.TransmissionBlockToHour, null);
-                }
-            } else {
-                // Check Queue
-                if (DateTime.Now - dtLastCheckQueue > this.tsCheckQueue) {
-                    this.utils.DebugWrite("CheckDownloads - timer_Elapsed...");
-                    dtLastCheckQueue = DateTime.Now;
-                    CheckDownloads();
-                }
+            try {
+                if (utils.IsTransmissionBlocked (Console.Block.Transmission, constants.TransmissionBlockFromHour, constants.TransmissionBlockToHour, null, false)) {
+                    if (DateTime.Now.Minute == 0 || DateTime.Now.Minute == 30) {
+                        utils.IsTransmissionBlocked(Console.Block.Transmission, constants.TransmissionBlockFromHour, constants.TransmissionBlockToHour, null);
+                    }
+                } else {
+                    // Check Queue
+                    if (DateTime.Now - dtLastCheckQueue > this.tsCheckQueue) {
+                        this.utils.DebugWrite("CheckDownloads - timer_Elapsed...");
+                        dtLastCheckQueue = DateTime.Now;
+                        CheckDownloads();
+                    }
 
-                // Check NewsPills                    
-                if (!utils.IsTransmissionBlocked (Console.Block.News, constants.TransmissionNewsBlockFromHour, constants.TransmissionNewsBlockToHour, null, false)) { 
-                    if (DateTime.Now - dtLastCheckNewsPills > this.tsCheckFeeds) {
-                        this.utils.DebugWrite("CheckFeeds - timer_Elapsed...");
-                        dtLastCheckNewsPills = DateTime.Now;
-                        CheckFeeds();
+                    // Check NewsPills                    
+                    if (!utils.IsTransmissionBlocked (Console.Block.News, constants.TransmissionNewsBlockFromHour, constants.TransmissionNewsBlockToHour, null, false)) { 
+                        if (DateTime.Now - dtLastCheckNewsPills > this.tsCheckFeeds) {
+                            this.utils.DebugWrite("CheckFeeds - timer_Elapsed...");
+                            dtLastCheckNewsPills = DateTime.Now;
+                            CheckFeeds();
+                        }
+                    }
+
+                    // Check revocation
+                    if (!utils.IsTransmissionBlocked(Console.Block.Revocation, constants.TransmissionRevocationBlockFromHour, constants.TransmissionRevocationBlockToHour, null, false)) {
+                        if (DateTime.Now - dtLastCheckRevocation > this.tsCheckRevocation) {
+                            dtLastCheckRevocation = DateTime.Now;
+                            CheckRevocation();
+                        }
+                    }
+
+                    // check auto request
+                    if (DateTime.Now - dtLastAutoCheck > this.tsAutoCheck) {
+                        this.utils.DebugWrite("CheckAutoRequest - timer_Elapsed...");
+                        RENVITIX.Common.Model.DUSSection section = dbManager.GetWorkingQueueSection();
+                        if (section == null) {
+                            dtLastAutoCheck = DateTime.Now;
+                            this.utils.DebugWrite("CheckAutoRequest...");
+                            CheckAutoRequest();
+                        }
                     }
                 }
 
-                // Check revocation
-                if (!utils.IsTransmissionBlocked(Console.Block.Revocation, constants.TransmissionRevocationBlockFromHour, constants.TransmissionRevocationBlockToHour, null, false)) {
-                    if (DateTime.Now - dtLastCheckRevocation > this.tsCheckRevocation) {
-                        dtLastCheckRevocation = DateTime.Now;
-                        CheckRevocation();
-                    }
-                }
 
-                // check auto request
-                if (DateTime.Now - dtLastAutoCheck > this.tsAutoCheck) {
-                    this.utils.DebugWrite("CheckAutoRequest - timer_Elapsed...");
+                if (DateTime.Now - dtLastCheckCheckAutoUpdate > this.tsCheckCheckAutoUpdate) {
+                    this.utils.DebugWrite("CheckAutoUpdate - timer_Elapsed...");
+                    dtLastCheckCheckAutoUpdate = DateTime.Now;
+
+                    this.utils.DebugWrite("------------- CheckDownloadAutoUpdate START -------------");
+                    this.utils.DebugWriteAutoUpdate("------------- CheckDownloadAutoUpdate START -------------");
+                    CheckDownloadAutoUpdate();
+
                     RENVITIX.Common.Model.DUSSection section = dbManager.GetWorkingQueueSection();
                     if (section == null) {
-                        dtLastAutoCheck = DateTime.Now;
-                        this.utils.DebugWrite("CheckAutoRequest...");
-                        CheckAutoRequest();
+                        this.utils.DebugWrite("CheckAutoUpdate...");
+                        this.utils.DebugWriteAutoUpdate("CheckAutoUpdate...");
+                        CheckAutoUpdate();
+                        this.utils.DebugWriteAutoUpdate("CheckAutoUpdate.");
+                        this.utils.DebugWrite("CheckAutoUpdate.");
                     }
+                    this.utils.DebugWriteAutoUpdate("------------- CheckDownloadAutoUpdate END -------------");
+                    this.utils.DebugWrite("------------- CheckDownloadAutoUpdate END -------------");
                 }
+            } finally {
+                this.timerCheckDownloads.Start();
             }
-
-
-            if (DateTime.Now - dtLastCheckCheckAutoUpdate > this.tsCheckCheckAutoUpdate) {
-                this.utils.DebugWrite("CheckAutoUpdate - timer_Elapsed...");
-                dtLastCheckCheckAutoUpdate = DateTime.Now;
-
-                this.utils.DebugWrite("------------- CheckDownloadAutoUpdate START -------------");
-                this.utils.DebugWriteAutoUpdate("------------- CheckDownloadAutoUpdate START -------------");
-                CheckDownloadAutoUpdate();
-
-                RENVITIX.Common.Model.DUSSection section = dbManager.GetWorkingQueueSection();
-                if (section == null) {
-                    this.utils.DebugWrite("CheckAutoUpdate...");
-                    this.utils.DebugWriteAutoUpdate("CheckAutoUpdate...");
-                    CheckAutoUpdate();
-                    this.utils.DebugWriteAutoUpdate("CheckAutoUpdate.");
-                    this.utils.DebugWrite("CheckAutoUpdate.");
-                }
-                this.utils.DebugWriteAutoUpdate("------------- CheckDownloadAutoUpdate END -------------");
-                this.utils.DebugWrite("------------- CheckDownloadAutoUpdate END -------------");
-            }
-
-            this.timerCheckDownloads.Start();
         }
 
         private void CheckDownloadAutoUpdate() {
@@ -1126,6 +1128,9 @@ namespace DUService {
                     }
 
                 }
+                if (!String.IsNullOrEmpty(customDir)) {
+                    break;
+                }
             }
 
             if (!String.IsNullOrEmpty(customDir)) {
@@ -1258,7 +1263,7 @@ namespace DUService {
                     WriteEvent("Inizializzazione della comunicazione TCP.", true);
                     bool isOpenTCP = StartSocket(false);
                     if (!isOpenTCP) {
-                        StartSocket(true);
+                        isOpenTCP = StartSocket(true);
                     }
                     if (!isOpenTCP) {
                         this.WriteEvent("StartSocket TCP Error");
@@ -1363,6 +1368,7 @@ namespace DUService {
                 mainSocketTCP.BeginAccept(new AsyncCallback(OnClientConnect), null);
             } catch (Exception e) {
                 tcpOpened = false;
+                this.mainSocketTCP?.Close();
                 WriteEvent("Installazione del servizio alla porta TCP errore: " + e.Message);
             }
 
@@ -1374,7 +1380,7 @@ namespace DUService {
             //inizializza l'UDP per auto download
             bool udpOpened = InitializeUDP(false);
             if (!udpOpened) {
-                InitializeUDP(true);
+                udpOpened = InitializeUDP(true);
             }
             if (!udpOpened) {
                 this.WriteEvent("InitializeUDP Error");
@@ -1458,7 +1464,8 @@ namespace DUService {
                 serverSocketUDP.BeginReceiveFrom(byteData, 0, byteData.Length, SocketFlags.None, ref epSender, new AsyncCallback(OnReceiveUDP), epSender);
                 WriteEvent("Inizializzazione della porta UDP : " + constants.ServicePortUDPDefault.ToString() + " riuscita.");
             } catch (Exception e) {
-                udpOpened = true;
+                udpOpened = false;
+                serverSocketUDP?.Close();
                 WriteEvent("Errore nell'inizializzazione della porta UDP (fase " + phase.ToString() + ") : " + e.Message);
             }
 
@@ -1504,6 +1511,10 @@ namespace DUService {
                 lastObjDisposedMessage = String.Empty;
             } catch (Exception e) {
                 this.WriteEvent("DUS OnReceiveUDP " + e.Message);
+                try {
+                    EndPoint epAny = new IPEndPoint(IPAddress.Any, 0);
+                    serverSocketUDP.BeginReceiveFrom(this.byteData, 0, this.byteData.Length, SocketFlags.None, ref epAny, new AsyncCallback(this.OnReceiveUDP), null);
+                } catch { }
             }
 
         }
@@ -1679,7 +1690,7 @@ namespace DUService {
 
                         #region Is this the last data?
 
-                        if (theSockId.DataBuffer[iRx - 2] == 255 && theSockId.DataBuffer[iRx - 1] == 254) {
+                        if (iRx >= 2 && theSockId.DataBuffer[iRx - 2] == 255 && theSockId.DataBuffer[iRx - 1] == 254) {
                             if (theSockId.IsReceptionStarted) {
                                 theSockId.IsReceptionStarted = false;
                                 canInterpret = true;
@@ -1781,6 +1792,7 @@ namespace DUService {
                     WriteEvent("OnDataReceived ObjectDisposedException: " + e.Message + "( " + errorCode.ToString() + " )");
                 } catch (Exception e) {
                     WriteEvent("OnDataReceived Exception: " + e.Message + "( " + errorCode.ToString() + " )");
+                    CloseSocket(theSockId.ClientNumber - 1);
                 }
                 #endregion
             }

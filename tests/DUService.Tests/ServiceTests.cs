@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using RENVITIX.Common.Model;
 using Xunit;
 
@@ -153,6 +155,18 @@ namespace DUService.Tests
                 Assert.Contains("|Melreno|" + Dns.GetHostName() + "|", reply);
             }
         }
+
+        [Fact]
+        public void AOneByteReadIsDroppedAndTheNextRequestIsAnswered()
+        {
+            using (var client = service.NewClient())
+            {
+                var socket = (Socket)typeof(RENVITIX.Common.TCP.ModelTCP).GetProperty("Socket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(client.Methods.ModelTCP);
+                socket.Send(new byte[] { 0x0A });
+                Thread.Sleep(500);
+                Assert.Equal(0, client.Methods.GetModelConsole(false).Status);
+            }
+        }
     }
 
     /// <summary>
@@ -173,6 +187,37 @@ namespace DUService.Tests
             core.Dispose();
             var refused = Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
             Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
+        }
+
+        [Fact]
+        public void ABusyUdpPortMovesTheDiscoveryToAFreePort()
+        {
+            int busy = new DUS.Plugin.Constants().ServicePortUDPDefault;
+            // la porta UDP del servizio (e la TCP dello stesso numero) tenute da altri, senza riuso dell'indirizzo
+            using (var udpBusy = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true })
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                udpBusy.Client.Bind(new IPEndPoint(IPAddress.Loopback, busy));
+                var tcpBusy = new TcpListener(IPAddress.Loopback, busy);
+                tcpBusy.Start();
+                ServiceCore core = ServiceFixture.Start();
+                try
+                {
+                    var constants = (DUS.Plugin.Constants)typeof(ServiceCore).GetField("constants", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(core);
+                    Assert.NotEqual(busy, constants.ServicePortUDPDefault);
+                    udp.Client.ReceiveTimeout = 5000;
+                    byte[] request = Encoding.ASCII.GetBytes("DUS|CLIENT|FIND");
+                    udp.Send(request, request.Length, new IPEndPoint(IPAddress.Loopback, constants.ServicePortUDPDefault));
+                    IPEndPoint from = null;
+                    Assert.StartsWith("DUS|SERVER|", Encoding.ASCII.GetString(udp.Receive(ref from)));
+                }
+                finally
+                {
+                    core.Terminate();
+                    core.Dispose();
+                    tcpBusy.Stop();
+                }
+            }
         }
     }
 }

@@ -357,6 +357,25 @@ namespace DUService.Tests
             Assert.DoesNotContain(Received(), l => l.Contains("SN-BLOCK"));
         }
 
+        [Fact]
+        public void ATickThatThrowsLeavesTheTimerRunning()
+        {
+            // la lettura della sezione in lavoro dalla coda fallisce: il giro esce con l'eccezione
+            var dbManager = (DUService.Database.Manager)Field("dbManager").GetValue(service.Core);
+            string directoryDUS = dbManager.DirectoryDUS;
+            dbManager.DirectoryDUS = null;
+            try
+            {
+                ServiceTimer.LastCheck(service.Core, "dtLastAutoCheck", TimeSpan.FromDays(1));
+                Assert.Throws<TargetInvocationException>(() => ServiceTimer.Call(service.Core, "timerCheckDownloads_Elapsed", null, null));
+            }
+            finally
+            {
+                dbManager.DirectoryDUS = directoryDUS;
+            }
+            Assert.True(timer.Enabled);
+        }
+
         #endregion
 
         #region Aiuti
