@@ -14,19 +14,16 @@ namespace DUService.Utils
     public class CheckIP : IDisposable
     {
         /// <summary>
-        /// Returns true only when all four probes say busy, and only then sets msgErrorPort. Any
-        /// probe that says free ends the check with false.
+        /// Returns true when any of the four probes says busy, and only then sets msgErrorPort.
+        /// When all four say free, the check ends with false.
         /// </summary>
         public bool IsBusy(int port, ProtocolType protocolType, ref string msgErrorPort)
         {
             bool result0 = this.IsBusy0(port, protocolType);
-            if (!result0) return false;
             bool result1 = this.IsBusy1(port, protocolType);
-            if (!result1) return false;
             bool result2 = this.IsBusy2(port, protocolType);
-            if (!result2) return false;
             bool result3 = this.IsBusy3(port, protocolType);
-            if (!result3) return false;
+            if (!result0 && !result1 && !result2 && !result3) return false;
 
             msgErrorPort = string.Format("0:{0}-1:{1}-2:{2}-3:{3}", result0, result1, result2, result3);
             return true;
