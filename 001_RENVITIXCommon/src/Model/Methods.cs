@@ -576,7 +576,8 @@ namespace RENVITIX.Common.Model
                 decryptedData = response;
                 model = DeserializeModelConsole(decryptedData);
                 
-                responseMessage.Status = 0;
+                if (responseMessage.Status >= 0)
+                    responseMessage.Status = 0;
                 responseMessage.message.Add("");
             }
             catch (Exception e)
@@ -1783,6 +1784,7 @@ namespace RENVITIX.Common.Model
         {
             MemoryStream ms = new MemoryStream(data);
             BinaryFormatter br = new BinaryFormatter();
+            br.Binder = new ModelBinder();
 
             return (ProxySetup)br.Deserialize(ms);
         }
@@ -1944,6 +1946,7 @@ namespace RENVITIX.Common.Model
         {
             MemoryStream ms = new MemoryStream(data);
             BinaryFormatter br = new BinaryFormatter();
+            br.Binder = new ModelBinder();
 
             return (Main)br.Deserialize(ms);
         }
@@ -2017,13 +2020,16 @@ namespace RENVITIX.Common.Model
                 decryptedData = response;
                 modelProxyTmp = DeserializeProxy(decryptedData);
 
-                responseMessage.Status = 0;
+                if (responseMessage.Status >= 0)
+                    responseMessage.Status = 0;
                 responseMessage.message.Add("");
             }
             catch (Exception e)
             {
                 responseMessage.Status = -1;
                 responseMessage.message.Add("Errore nella ricezione dei dati. " + e.Message);
+                //Restano le impostazioni correnti del proxy
+                modelProxyTmp = modelConsoleProxy;
             }
 
             modelConsoleProxy.ProxySet = modelProxyTmp.ProxySet;
@@ -2164,7 +2170,7 @@ namespace RENVITIX.Common.Model
         public void Encrypt(string fileIn, string fileOut, string Password)
         {
             FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password, new byte[] {
                 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x0c, 0x0d
             });
@@ -2201,6 +2207,7 @@ namespace RENVITIX.Common.Model
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -2274,7 +2281,7 @@ namespace RENVITIX.Common.Model
         public void Decrypt(string fileIn, string fileOut, string Password)
         {
             FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password, new byte[] {
                 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x0c, 0x0d
             });
@@ -2561,5 +2568,36 @@ namespace RENVITIX.Common.Model
             return responseMessage;
         }
         #endregion
+
+        /// <summary>
+        ///     Classe ModelBinder. Nella deserializzazione binaria delle risposte del servizio ammette
+        ///     solo i tipi di cui sono fatti Main e ProxySetup; ogni altro tipo e' rifiutato.
+        /// </summary>
+        private sealed class ModelBinder : SerializationBinder
+        {
+            //Anche i tipi dei campi che il formatter puo' chiedere: gli array delle liste e l'evento di ProxySetup
+            private static readonly Type[] allowedTypes = new Type[] {
+                typeof(Main), typeof(IPDPS), typeof(Guid),
+                typeof(SocketRequest), typeof(List<SocketRequest>), typeof(SocketRequest[]),
+                typeof(SocketInfo), typeof(List<SocketInfo>), typeof(SocketInfo[]),
+                typeof(Download), typeof(List<Download>), typeof(Download[]),
+                typeof(ProxySetup), typeof(ProxySetType), typeof(EventHandler<SOLROTIAModelPropertyChangedEventArgs>)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                string assembly = new System.Reflection.AssemblyName(assemblyName).Name;
+
+                foreach (Type allowedType in allowedTypes)
+                {
+                    if (allowedType.FullName == typeName && allowedType.Assembly.GetName().Name == assembly)
+                    {
+                        return allowedType;
+                    }
+                }
+
+                throw new SerializationException("Tipo non ammesso nei dati del servizio: " + typeName);
+            }
+        }
     }
 }
