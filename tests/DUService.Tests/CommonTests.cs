@@ -185,6 +185,25 @@ namespace DUService.Tests
             }
         }
 
+        [Fact]
+        public void PortHeldByAListenerOnAnotherLoopbackAddressIsBusy()
+        {
+            // in ascolto su 127.0.0.2: la connessione a 127.0.0.1 e' rifiutata, la porta resta occupata
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            string msgErrorPort = null;
+            try
+            {
+                Assert.True(new RENVITIX.Common.Utils.CheckIP().IsBusy(port, ProtocolType.Tcp, ref msgErrorPort), msgErrorPort);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            Assert.False(new RENVITIX.Common.Utils.CheckIP().IsBusy(port, ProtocolType.Tcp, ref msgErrorPort), msgErrorPort);
+        }
+
         /// <summary>
         /// Il servizio che risponde STOP alla prossima richiesta: [FF FE dati FF FE][FF FE "STOP|" FF FE].
         /// </summary>

@@ -17,7 +17,7 @@ namespace RENVITIX.Common.Utils
 
             msgErrorPort = String.Format("0:{0}-1:{1}-2:{2}-3:{3}", busy0, busy1, busy2, busy3);
 
-            if (busy0 && busy1 && busy2 && busy3)
+            if (busy0 || busy1 || busy2 || busy3)
             {
                 return true;
             }
