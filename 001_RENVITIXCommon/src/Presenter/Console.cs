@@ -848,7 +848,7 @@ namespace RENVITIX.Common.Presenter
             {
                 this.OnSOLROTIAMessageChangedFP(new SOLROTIAMessageChangedEventArgs(responseTCP.message[0]));
             }
-            else
+            else if (responseTCP == null || responseTCP.Status >= 0)
             {
                 // The cached proxy is replaced on every non-failing result, including a null
                 // response.
@@ -995,6 +995,7 @@ namespace RENVITIX.Common.Presenter
                 // never checked.
                 p.Start();
                 p.WaitForExit();
+                p.Dispose();
 
                 messageFirewall = null;
                 result = true;

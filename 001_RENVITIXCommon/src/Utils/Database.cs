@@ -55,7 +55,7 @@ namespace RENVITIX.Common.Utils
                                 }
                                 catch (Exception exDeserialize)
                                 {
-                                    exThrow = exDeserialize;
+                                    utils.DebugWriteException(exDeserialize);
                                     listQueueTemp = new List<RENVITIX.Common.Model.DUSSection>();
                                 }
                                 //chiudo lo stream
@@ -125,7 +125,7 @@ namespace RENVITIX.Common.Utils
                                 }
                                 catch (Exception exDeserialize)
                                 {
-                                    exThrow = exDeserialize;
+                                    utils.DebugWriteException(exDeserialize);
                                     listDownload = new List<RENVITIX.Common.Model.DUSDownload>();
                                 }
                                 reader2.Close();
@@ -179,7 +179,7 @@ namespace RENVITIX.Common.Utils
                                 }
                                 catch (Exception exDeserialize)
                                 {
-                                    exThrow = exDeserialize;
+                                    utils.DebugWriteException(exDeserialize);
                                     dusNews = new RENVITIX.Common.Model.DUSNews();
                                 }
                                 reader2.Close();

@@ -33,7 +33,10 @@ namespace RENVITIX.Common.Utils
             string strPropertyVal = string.Empty;
             try
             {
-                strPropertyVal = Convert.ToString(regBranch.OpenSubKey(inKeyName).GetValue(inPropertyName, string.Empty));
+                using (RegistryKey regKey = regBranch.OpenSubKey(inKeyName))
+                {
+                    strPropertyVal = Convert.ToString(regKey.GetValue(inPropertyName, string.Empty));
+                }
             }
             catch (Exception e)
             {
@@ -66,9 +69,10 @@ namespace RENVITIX.Common.Utils
         {
             List<string> listStrPropertyVal = new List<string>();
             object propertyValue = null;
+            RegistryKey regKey = null;
             try
             {
-                RegistryKey regKey = regBranch.OpenSubKey(inKeyName);
+                regKey = regBranch.OpenSubKey(inKeyName);
                 foreach (string inPropertyName in inPropertyNames)
                 {
                     if (string.Compare(inPropertyName, "SharePath", true) == 0 || string.Compare(inPropertyName, "SharePathFull", true) == 0)
@@ -98,6 +102,13 @@ namespace RENVITIX.Common.Utils
             catch
             {
                 listStrPropertyVal = new List<string>();
+            }
+            finally
+            {
+                if (regKey != null)
+                {
+                    regKey.Close();
+                }
             }
             return listStrPropertyVal;
         }
